@@ -166,7 +166,7 @@ public class AccessibleMenu : MonoBehaviour
     /// option.
     /// </summary>
     public static void Open(string title, List<string> optionLabels, System.Action<int> onSelect,
-        System.Action onCancel, int columns = 1, int startIndex = 0, bool announce = true)
+        System.Action onCancel = null, int columns = 1, int startIndex = 0, bool announce = true)
     {
         // A null or empty list is ignored, and any menu already open stays as it was.
         if (Instance == null || optionLabels == null || optionLabels.Count == 0) return;

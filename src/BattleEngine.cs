@@ -1021,7 +1021,7 @@ public class BattleEngine
         string newName = winner.TryEvolve();
         if (string.IsNullOrEmpty(newName)) { return; }
 
-        lines.Add(new BattleLine(Taal.Tekst("What? {0} is changing!", oldName), "Battle/evolution", holdFor: 4.5f));
+        lines.Add(new BattleLine(Taal.Tekst("What? {0} is changing!", oldName), "Battle/evolution", holdSeconds: 4.5f));
         lines.Add(new BattleLine(Taal.Tekst("It grew into {0}!", newName), BattleLine.CrySound(winner)));
         lines.Add(new BattleLine(WhispDescriber.Summarise(winner)));
     }

@@ -52,30 +52,30 @@ public class BlackWhispBroadcast : MonoBehaviour
         yield return SceneDialogue.Narrate(
             "prof_broadcast_open",
             "That set has been talking to itself in the corner since the morning you walked out of the house, and nobody has listened to a word of it in a year. It is talking now. And the moment you come within reach of it, the sound stops -- not switched off, stopped, the way a room stops when somebody in it has decided to speak. What comes up where the picture was is a face, and it fills the screen, too close and too still. A towering brute, rough-hewn, the lines of it cut rather than grown, and two pointed horns going up out of the dark behind it. The eyes are yellow and lit from within, and they are angry, and they move over you the way a man looks at a thing whose price he is working out.",
-            holdSeconds: 0.25f);
+            tail: 0.25f);
 
         yield return SceneDialogue.NarrateFromAfar(
             "blackwhisp_summons_one",
             @"So you are the kid all the fuss is about. The one responsible for liberating me. The one who beat the Harmony that had their fists inside my well of power.",
-            holdSeconds: -0.1f,
+            tail: -0.1f,
             speaker: Taal.Tekst(@"The Black Whisp"));
 
         yield return SceneDialogue.Narrate(
             "prof_broadcast_voice",
             "And that does not come out of the television. It arrives behind your eyes, low enough to be felt through the floor. And it is laughing at you.",
-            holdSeconds: -0.05f,
+            tail: -0.05f,
             speaker: "Professor Whisperous");
 
         yield return SceneDialogue.NarrateFromAfar(
             "blackwhisp_summons_two",
             @"You became the champion. And now I will be your next challenge. Three guardians. Three tests. Three tests to see whether you are worthy. Find them. Challenge them. Whether you beat them into submission or capture them is irrelevant to me. Prove yourself, and meet me.",
-            holdSeconds: 0f,
+            tail: 0f,
             speaker: Taal.Tekst(@"The Black Whisp"));
 
         yield return SceneDialogue.Narrate(
             "prof_broadcast_close",
             "Then the screen goes dead. Not back to the broadcast -- dead, and the room is louder for it. Right, then. I have spent forty years listening to this island, and I know what a well of power is, and I know that one was not empty. Three of them, he says. Take one thing away from all of that and let the rest wait: the first is behind a wall of fire. That is what there is. I am not going to guess out loud at the rest.",
-            holdSeconds: 0f);
+            tail: 0f);
 
         // The seen flag is set only after the last line. If the run stops earlier, Waiting stays
         // true and the broadcast can begin again.

@@ -23,7 +23,7 @@ public static class Blackout
     /// Requested rather than run: the watcher waits until the battle screen,
     /// dialogue and anything else blocking play are gone before it starts.
     /// </summary>
-    public static void Request(bool trainerBattle)
+    public static void Request(bool trainerBattle = false)
     {
         Pending = true;
         WasTrainerBattle = trainerBattle;

@@ -524,7 +524,7 @@ public class ChatBox : MonoBehaviour
 					delegate { HearChannel(fromMain); });
 			}
 			else ShowChannel(null, fromMain);
-		}, delegate { ShowChannel(null, fromMain); }, initial: texts.Count - 2);
+		}, delegate { ShowChannel(null, fromMain); }, startIndex: texts.Count - 2);
 	}
 
 	// ------------------------------------------------------------------
@@ -605,7 +605,7 @@ public class ChatBox : MonoBehaviour
 		texts.Add(Taal.Tekst("Back"));
 		AccessibleMenu.Open(Taal.Tekst("Conversation with {0}, oldest first", FirstName(friend)), texts,
 			delegate (int index) { ShowFriend(friend, null); },
-			delegate { ShowFriend(friend, null); }, initial: texts.Count - 2);
+			delegate { ShowFriend(friend, null); }, startIndex: texts.Count - 2);
 	}
 
 	private void ConfirmRemove(MarketClient.Friend friend)

@@ -159,14 +159,14 @@ public class LevelLoader : MonoBehaviour
         SetActiveBeaconTarget(target);
     }
 
-    public void SetPlayerChosenTarget(Transform target, bool isStoryObjective)
+    public void SetPlayerChosenTarget(Transform target, bool isStoryObjective = false)
     {
         // A player pick that is not the story objective stops flag changes from moving the target.
         followingStoryObjective = isStoryObjective;
         ApplyNavTarget(target);
     }
 
-    public bool LoadRoom(string roomId, string spawnPointId)
+    public bool LoadRoom(string roomId, string spawnPointId = null)
     {
         RoomData data = BeginLoadRoom(roomId);
         if (data == null) return false;
@@ -175,7 +175,7 @@ public class LevelLoader : MonoBehaviour
         return true;
     }
 
-    public bool LoadRoom(string roomId, Vector3 position, float facing)
+    public bool LoadRoom(string roomId, Vector3 position, float facing = 0f)
     {
         RoomData data = BeginLoadRoom(roomId);
         if (data == null) return false;

@@ -358,9 +358,9 @@ public class MainMenuController : MonoBehaviour
                 // Index 0 is the keyboard and 2 is Xbox; anything else, including 1, is mouse and
                 // keyboard. The order of choices above must stay in step with this.
                 AudioSettings.Controls pick =
-                    index == 2 ? AudioSettings.Controls.Xbox :
+                    index == 2 ? AudioSettings.Controls.Controller :
                     index == 0 ? AudioSettings.Controls.Keyboard :
-                                 AudioSettings.Controls.Mouse;
+                                 AudioSettings.Controls.MouseKeyboard;
                 // The scheme is stored before the overwrite question, so it stays set even if the
                 // player then backs out at that question.
                 AudioSettings.SetControlScheme(pick);

@@ -49,8 +49,8 @@ public static class NicknamePrompt
                     if (choice == 0) OpenTyping(whisp, done);
                     else done?.Invoke();
                 },
-                () => done?.Invoke(), startAt: 1, lockAfter: 0,
-                cancelClosesNothing: clip == null);
+                () => done?.Invoke(), startIndex: 1,
+                announce: clip == null);
         }
 
         if (clip == null)

@@ -193,7 +193,7 @@ public static class PartyMenu
                 OpenMoveTarget(index, choice, onClosed);
             },
             () => OpenSlotActions(index, onClosed),
-            cursor: System.Math.Min(cursor, labels.Count - 1));
+            startIndex: System.Math.Min(cursor, labels.Count - 1));
     }
 
     /// <summary>

@@ -87,7 +87,7 @@ public static class PlayerParty
         foreach (var whisp in members) whisp.RestoreFully();
     }
 
-    public static void RestoreAll(WhispInstance[] saved)
+    public static void RestoreAll(params WhispInstance[] saved)
     {
         // Fills the list directly rather than through Add, so nothing is recorded in WhispDex
         // again. Null entries are dropped.

@@ -85,7 +85,7 @@ public static class PlayerWallet
         return !string.IsNullOrEmpty(stamp) && stamps.Contains(stamp);
     }
 
-    public static void RestoreAll(int credits, int banked, string[] savedStamps)
+    public static void RestoreAll(int credits, int banked, string[] savedStamps = null)
     {
         // Negative saved amounts are restored as zero.
         Credits = Mathf.Max(0, credits);

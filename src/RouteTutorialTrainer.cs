@@ -177,7 +177,7 @@ public class RouteTutorialTrainer : MonoBehaviour
             new System.Collections.Generic.List<string> { Taal.Tekst("Yes, show me"), Taal.Tekst("No, not now") },
             index => { yes = index == 0; answered = true; },
             () => { yes = false; answered = true; },
-            initialIndex: 1);
+            startIndex: 1);
         while (!answered) yield return null;
 
         // Set again once the menu has closed, so input is frozen for what follows whatever state

@@ -83,7 +83,7 @@ public class ScorchMaster : MonoBehaviour, IInteractScene
         // back here on the next talk.
         bool answered = false; bool yes = false;
         AccessibleMenu.Open(Taal.Tekst("Go up the mountain with {0}?", MasterName), new List<string> { Taal.Tekst("Yes"), Taal.Tekst("No") },
-            idx => { yes = (idx == 0); answered = true; }, () => { yes = false; answered = true; }, 1, startAt: 0);
+            idx => { yes = (idx == 0); answered = true; }, () => { yes = false; answered = true; }, 1, startIndex: 0);
         while (!answered) yield return null;
         if (!yes)
         {

@@ -66,7 +66,7 @@ public static class SettingsMenu
 
         // Cancelling the top menu closes it the same way as choosing Back. Both end in onClose.
         AccessibleMenu.Open(title, options, selected => OnSelect(selected, onClose),
-            onClose, initialIndex: startIndex, speakInitial: true);
+            onClose, startIndex: startIndex, announce: true);
     }
 
     // Language sits at the top because it is the one thing that changes
@@ -193,8 +193,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     // What the connected pad is, the way the game counts it.
@@ -250,8 +250,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     // Whether the game looks for updates by itself is the player's choice.
@@ -289,8 +289,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string MessageSoundLabel()
@@ -325,8 +325,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string AutoNavigationLabel()
@@ -361,8 +361,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     // What happens on its own when the player reaches what they were heading
@@ -410,8 +410,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     // Which controls the Travel Guide explains.
@@ -461,8 +461,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string IdleSoundsLabel()
@@ -497,8 +497,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     // Text for someone watching alongside the player, or for playing with the
@@ -542,8 +542,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static void OpenScreenTextMenu(System.Action onClose, int from)
@@ -572,8 +572,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string SizeName(float size)
@@ -616,8 +616,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     // How much panel sits behind the writing.
@@ -662,8 +662,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string TrainerIntroLabel()
@@ -698,8 +698,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     // Not the same thing as text on screen: this is which voice carries the
@@ -736,8 +736,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string MoveSoundsLabel()
@@ -772,8 +772,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string AreaWarningLabel()
@@ -808,8 +808,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string TrainerOutroLabel()
@@ -844,8 +844,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static string VolumeLabel(string name, float value)
@@ -909,8 +909,8 @@ public static class SettingsMenu
             Open(onClose, chosen, from);
         },
         onCancel: () => Open(onClose, null, from),
-        initialIndex: 0,
-        speakInitial: true);
+        startIndex: 0,
+        announce: true);
     }
 
     static string LanguageLabel()
@@ -963,8 +963,8 @@ public static class SettingsMenu
                 Open(onClose, said, from);
             },
             onCancel: () => Open(onClose, null, from),
-            initialIndex: 0,
-            speakInitial: true);
+            startIndex: 0,
+            announce: true);
     }
 
     static void OpenEngineMenu(System.Action onClose, int from)
@@ -999,7 +999,7 @@ public static class SettingsMenu
             Open(onClose, chosen, from);
         },
         onCancel: () => Open(onClose, null, from),
-        initialIndex: 0,
-        speakInitial: true);
+        startIndex: 0,
+        announce: true);
     }
 }

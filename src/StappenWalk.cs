@@ -103,8 +103,7 @@ public class StappenWalk : RoomWalker
         // cutscene on any frame in between is noticed.
         Coroutine kijker = StartCoroutine(KijkOfDeWereldStilstaat());
         bool aangekomen = false;
-        yield return WalkTo(start + new Vector3(30f, 0f, 0f), 1.5f, 60f, ok => aangekomen = ok,
-            waitForEncounters: true);
+        yield return WalkTo(start + new Vector3(30f, 0f, 0f), 1.5f, 60f, ok => aangekomen = ok);
 
         // Not while the cutscene is playing: wait for it to finish first.
         yield return WachtTot(() => !GameplayInput.CutscenePlaying, 120f);
@@ -134,7 +133,7 @@ public class StappenWalk : RoomWalker
         WhispStorage.Deposit(tweede);
 
         Vector3 a = Player != null ? Player.position : Vector3.zero;
-        yield return WalkTo(a + new Vector3(-20f, 0f, 0f), 1.5f, 60f, ok => { }, waitForEncounters: true);
+        yield return WalkTo(a + new Vector3(-20f, 0f, 0f), 1.5f, 60f, ok => { });
         Meld("in de kast loopt hij niet mee: nog 512", tweede.stepsWalked == 512, tweede.stepsWalked.ToString());
 
         Meld("hij komt uit de kast in de ploeg", WhispStorage.Withdraw(tweede));
@@ -143,7 +142,7 @@ public class StappenWalk : RoomWalker
         int voor = tweede.stepsWalked;
 
         a = Player != null ? Player.position : Vector3.zero;
-        yield return WalkTo(a + new Vector3(20f, 0f, 0f), 1.5f, 60f, ok => { }, waitForEncounters: true);
+        yield return WalkTo(a + new Vector3(20f, 0f, 0f), 1.5f, 60f, ok => { });
         Meld("en telt daarna verder vanaf 512", tweede.stepsWalked > voor && voor == 512, voor + " -> " + tweede.stepsWalked);
         Meld("en is niet veranderd, want 512 is geen 4000", tweede.speciesName == Loper, tweede.speciesName);
 

@@ -62,7 +62,7 @@ public class StarterCeremony : MonoBehaviour
 
         List<string> options = new List<string> { Taal.Tekst("Yes, choose {0}", whisp.whispName), Taal.Tekst("No, keep looking") };
         AccessibleMenu.Open(Taal.Tekst("{0} Do you choose this Whisp?", whisp.Describe()), options,
-            picked => { if (picked == 0) StartCoroutine(RunHandover(whisp)); }, null, 1, startAt: 0);
+            picked => { if (picked == 0) StartCoroutine(RunHandover(whisp)); }, null, 1, startIndex: 0);
     }
 
     IEnumerator RunHandover(Whisp chosen)

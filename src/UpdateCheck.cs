@@ -217,9 +217,9 @@ public static class UpdateCheck
         string transcript;
         AudioClip asked = SceneDialogue.Kies(
             OfferClip,
-            fallbackSpeaker: "Dialogue",
+            map: "Dialogue",
             // Left in the source language.
-            fallbackTekst: "There currently is an update awaiting your attention. Press enter to download it, or escape to skip it for now.",
+            regel: "There currently is an update awaiting your attention. Press enter to download it, or escape to skip it for now.",
             out transcript);
         if (asked != null) OneShotAudio.PlayFlat(asked, 1f, OneShotAudio.AudioCategory.Dialogue);
 

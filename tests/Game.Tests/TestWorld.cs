@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+// The engine stand-in keeps one world per process, so the tests take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Shared set-up for the tests: a fresh world, a temporary data folder and stepped frames.</summary>
+public static class TestWorld
+{
+    /// <summary>Empties the world and points Application.persistentDataPath at a new temporary folder.</summary>
+    public static string Fresh()
+    {
+        EngineLoop.Reset();
+        string dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable(EngineLoop.DataFolderVariable, dir);
+        return dir;
+    }
+
+    /// <summary>Runs n frames of the player loop, each dt seconds long, without waiting on the clock.</summary>
+    public static void Frames(int n, float dt = 1f / 30f)
+    {
+        for (int i = 0; i < n; i++) EngineLoop.Step(dt);
+    }
+
+    /// <summary>Runs frames until the condition holds; false when it never did within maxSeconds of game time.</summary>
+    public static bool Until(Func<bool> condition, float maxSeconds = 60f, float dt = 1f / 30f)
+    {
+        for (float t = 0; t < maxSeconds; t += dt)
+        {
+            if (condition()) return true;
+            EngineLoop.Step(dt);
+        }
+        return condition();
+    }
+}
