@@ -26,7 +26,7 @@ public static class HelpMenu
         { "Play time",
           "T says how long you have played." },
         { "Menus",
-          "Escape opens the pause menu: your party, the PulsePass, your inventory, saving the game, settings, messages, this help, the changelog and leaving the game. In any menu the arrow keys move, Enter chooses and Escape goes back." },
+          "Escape opens the pause menu: your party, your inventory, saving the game, settings, messages, this help, the changelog and leaving the game. In any menu the arrow keys move, Enter chooses and Escape goes back." },
         { "Quick items",
           "In your inventory, Control Enter on an item sets it on a quick key, 0 to 9. Only things you use on a Whisp can. Press that number while walking about to use it on one of your Whisps." },
         { "In battle",

@@ -7,7 +7,7 @@ using Xunit;
 
 /// <summary>
 /// The world classes through their callers: Enter on a person, the bed and the blackout, the bank
-/// at the PC, the shop's amount wheel, a quick key, and the battle dice.
+/// at the PC, the shop's amount wheel, a quick key, the help, the party's details and the battle dice.
 /// </summary>
 public class WorldClassesTests : IDisposable
 {
@@ -171,6 +171,39 @@ public class WorldClassesTests : IDisposable
 
         Assert.Equal(Math.Min(whisp.MaxHp, 21), whisp.currentHp);
         Assert.False(PlayerInventory.Has("Healing Vial"));
+    }
+
+    [Fact]
+    public void HelpReadsASubjectAndBackReturns()
+    {
+        bool closed = false;
+        HelpMenu.Open(() => closed = true);
+
+        Assert.True(AccessibleMenu.Choose(Taal.Tekst("Where you are")));
+        Assert.Equal(Taal.Tekst("M says the name of the place you are standing in."), SapiSpeech.LastSpoken);
+        Assert.True(AccessibleMenu.IsOpen);
+
+        Assert.True(AccessibleMenu.Choose(Taal.Tekst("Back")));
+        Assert.True(closed);
+    }
+
+    [Fact]
+    public void PartyDetailsMoveToTheNextWhispAndReturnOnIt()
+    {
+        WhispInstance first = WhispInstance.Create("Sproutle", 5);
+        WhispInstance second = WhispInstance.Create("Kindlepaw", 5);
+        PlayerParty.RestoreAll(new[] { first, second });
+        PartyMenu.Open();
+        Assert.True(AccessibleMenu.Choose(AccessibleMenu.OpenOptions[0]));
+        Assert.True(AccessibleMenu.Choose(Taal.Tekst("Details")));
+        Assert.Contains(WhispDescriber.Summarise(first), AccessibleMenu.OpenOptions);
+
+        Assert.True(AccessibleMenu.Choose(Taal.Tekst("Next Whisp, {0}", second.DisplayName)));
+        Assert.Contains(WhispDescriber.Summarise(second), AccessibleMenu.OpenOptions);
+        Assert.True(AccessibleMenu.Choose(Taal.Tekst("Back")));
+
+        // The party list again, on the Whisp last looked at.
+        Assert.Equal(1, AccessibleMenu.CurrentIndex);
     }
 
     [Fact]
