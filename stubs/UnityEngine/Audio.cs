@@ -371,7 +371,7 @@ namespace UnityEngine
             anchor = Clock();
         }
 
-        /// <summary>Plays clip once over whatever is playing; volumeScale is kept by nobody.</summary>
+        /// <summary>Plays clip once over whatever is playing; volumeScale changes nothing here.</summary>
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (clip == null) return;

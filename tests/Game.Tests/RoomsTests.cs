@@ -37,6 +37,7 @@ public class RoomsTests
         TestWorld.Fresh();
         LevelLoader loader = NewLoader();
         List<string> wrong = new List<string>();
+        Assert.Contains(loader.startingRoom, RoomIds());
 
         foreach (string id in RoomIds())
         {

@@ -41,6 +41,7 @@ namespace UnityEngine.Networking
 
         // Written by the worker, published by Poll on the main thread.
         private volatile Outcome finished;
+        private volatile bool aborted;
         private long bytesReceived;
         private long bytesExpected = -1;
 
@@ -240,8 +241,6 @@ namespace UnityEngine.Networking
             }
             finished = outcome;
         }
-
-        private volatile bool aborted;
 
         /// <summary>Aborts a request still running; its handlers are let go.</summary>
         public void Dispose()
