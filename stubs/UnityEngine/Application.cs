@@ -47,11 +47,13 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The folder beside the program.</summary>
-        public static string dataPath => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        static string ProgramFolder => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+
+        /// <summary>The game's data folder, inside the program's folder as in a built player: its parent is where the program is installed.</summary>
+        public static string dataPath => Path.Combine(ProgramFolder, "Game_Data");
 
         /// <summary>StreamingAssets beside the program.</summary>
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string streamingAssetsPath => Path.Combine(ProgramFolder, "StreamingAssets");
 
         /// <summary>A per-program folder under the system's temp folder. Created.</summary>
         public static string temporaryCachePath

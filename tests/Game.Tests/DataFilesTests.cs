@@ -70,14 +70,14 @@ public class DataFilesTests
         Assert.Contains("Nightmantle", species);
         Assert.Contains("Thoughtjab", moves);
 
-        Assert.Empty(species.Where(n => WhispDatabase.GetSpecies(n) == null));
-        Assert.Empty(moves.Where(n => WhispDatabase.GetMove(n) == null));
+        Assert.DoesNotContain(species, n => WhispDatabase.GetSpecies(n) == null);
+        Assert.DoesNotContain(moves, n => WhispDatabase.GetMove(n) == null);
 
         // What the species refer to resolves too, and every Whisp made at level 1 can fight.
         foreach (SpeciesDefinition s in WhispDatabase.AllSpecies)
         {
             IEnumerable<string> known = (s.startingMoves ?? new string[0]).Concat((s.learnset ?? new LearnedAtLevel[0]).Select(l => l.move));
-            Assert.Empty(known.Where(m => WhispDatabase.GetMove(m) == null));
+            Assert.DoesNotContain(known, m => WhispDatabase.GetMove(m) == null);
             Assert.True(string.IsNullOrEmpty(s.evolvesInto) || WhispDatabase.GetSpecies(s.evolvesInto) != null, s.name);
             Assert.Contains(s.primaryType, TypeChart.AllTypes);
             Assert.NotEmpty(WhispInstance.Create(s.name, 1).moves);
@@ -125,6 +125,7 @@ public class DataFilesTests
         Assert.Equal(WhispDatabase.AllSpecies.Count + 2, AccessibleMenu.OpenOptions.Count);
         Assert.Contains("Rillsnap, caught", AccessibleMenu.OpenOptions);
         Assert.Contains(WhispDatabase.AllSpecies.Count + " recorded", AccessibleMenu.CurrentTitle);
+        WhispDex.RestoreAll(null, null);
     }
 
     [Fact]
@@ -136,7 +137,7 @@ public class DataFilesTests
         {
             Assert.False(string.IsNullOrEmpty(e.challengeLine) || string.IsNullOrEmpty(e.winLine) || string.IsNullOrEmpty(e.loseLine), e.id);
             Assert.True(e.party.Length >= 3, e.id);
-            Assert.Empty(e.party.Where(p => WhispDatabase.GetSpecies(p) == null));
+            Assert.DoesNotContain(e.party, p => WhispDatabase.GetSpecies(p) == null);
         }
         for (int round = 1; round <= Championship.Rounds; round++)
         {
@@ -161,7 +162,7 @@ public class DataFilesTests
         Assert.Equal("Terug", AccessibleMenu.OpenOptions[AccessibleMenu.OpenOptions.Count - 1]);
         // Every line but the language line, which reads the same in both languages, is Dutch.
         var english = new Regex(@"\b(on|off|currently|settings|screen|speech|voice|sound|percent|the|you|your|with|when|back|cancel)\b", RegexOptions.IgnoreCase);
-        Assert.Empty(AccessibleMenu.OpenOptions.Skip(1).Where(o => english.IsMatch(o)));
+        Assert.DoesNotContain(AccessibleMenu.OpenOptions.Skip(1), o => english.IsMatch(o));
 
         // And a submenu confirms in Dutch too.
         AccessibleMenu.Choose(AccessibleMenu.OpenOptions[1]);
