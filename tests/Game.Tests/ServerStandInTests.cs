@@ -219,16 +219,10 @@ public class ServerStandInTests : IDisposable
     }
 
     /// <summary>
-    /// The market duo stands in "rupon_hospital" at spawn "default", a room the game data does not
-    /// have yet; a bare one is put beside the build, and a loader to stand in it.
+    /// The market duo stands in "rupon_hospital" at spawn "default": a loader to stand in it.
     /// </summary>
     private static void StandInTheHospital()
     {
-        string rooms = Path.Combine(Application.streamingAssetsPath, "Rooms");
-        Directory.CreateDirectory(rooms);
-        File.WriteAllText(Path.Combine(rooms, "rupon_hospital.json"),
-            "{\"id\":\"rupon_hospital\",\"displayName\":\"The Test Hospital\",\"width\":10,\"depth\":10," +
-            "\"spawnPoints\":[{\"id\":\"default\",\"position\":{\"x\":0,\"y\":1,\"z\":0},\"facing\":0}]}");
         LevelLoader loader = new GameObject("Game").AddComponent<LevelLoader>();
         loader.player = new GameObject("Player").transform;
     }
