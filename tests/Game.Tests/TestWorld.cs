@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 
 // The engine stand-in keeps one world per process, so the tests take turns.
@@ -12,10 +13,27 @@ public static class TestWorld
     public static string Fresh()
     {
         EngineLoop.Reset();
+        ForgetWhatTheLastWorldLeftOpen();
         string dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable(EngineLoop.DataFolderVariable, dir);
         return dir;
+    }
+
+    /// <summary>
+    /// A world emptied mid-way leaves the game's static "open" and "busy" marks set, with nothing
+    /// left to clear them; in the game they last as long as the process, so only the tests reset them.
+    /// </summary>
+    static void ForgetWhatTheLastWorldLeftOpen()
+    {
+        const BindingFlags Any = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        typeof(AccessibleMenu).GetProperty("IsOpen", Any).SetValue(null, false);
+        typeof(NameEntry).GetProperty("IsOpen", Any).SetValue(null, false);
+        typeof(ScreenOverlay).GetField("openCount", Any).SetValue(null, 0);
+        typeof(UpdateCheck).GetField("busy", Any).SetValue(null, false);
+        GameplayInput.CutscenePlaying = false;
+        GameplayInput.GuidePlaying = false;
+        DialogueGate.IsSpeaking = false;
     }
 
     /// <summary>Runs n frames of the player loop, each dt seconds long, without waiting on the clock.</summary>
