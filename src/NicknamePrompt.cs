@@ -49,7 +49,7 @@ public static class NicknamePrompt
                     if (choice == 0) OpenTyping(whisp, done);
                     else done?.Invoke();
                 },
-                () => done?.Invoke(), startIndex: 1,
+                () => done?.Invoke(), startIndex: 0,
                 announce: clip == null);
         }
 

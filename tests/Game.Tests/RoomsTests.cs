@@ -85,7 +85,8 @@ public class RoomsTests
             // The flags of that point in the story: every stage so far has been started.
             flags.Add(stage.requires);
             GameFlags.RestoreAll(flags.ToArray());
-            if (!rooms.Contains(stage.room)) continue;
+            // A stage counts once its room and the towns it names to fly to are all written.
+            if (!rooms.Contains(stage.room) || !stage.flyTo.All(rooms.Contains)) continue;
 
             // From wherever the player can walk to from home, a door leads on towards the stage.
             foreach (string from in rooms)
