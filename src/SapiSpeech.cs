@@ -42,17 +42,14 @@ public static class SapiSpeech
     }
 
     /// <summary>
-    /// Says a line and lasts as long as saying it takes: its words at the speech pace from the
-    /// settings, which is words a second (the Settings menu shows it times 60, as words a minute).
+    /// Says a line and lasts as long as saying it takes at the speech pace from the settings, by
+    /// the same estimate the scenes use.
     /// </summary>
     public static IEnumerator SpeakAndWait(string text)
     {
         Speak(text);
         if (string.IsNullOrEmpty(text)) yield break;
-        int words = text.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Length;
-        // A pace below one word a second is taken as one, so a broken setting cannot hold forever.
-        float wordsPerMinute = Mathf.Max(1f, AudioSettings.SpeechPace) * 60f;
-        yield return new WaitForSeconds(words * 60f / wordsPerMinute);
+        yield return new WaitForSeconds(SceneDialogue.EstimateSeconds(text));
     }
 
     /// <summary>
