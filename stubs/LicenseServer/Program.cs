@@ -6,7 +6,6 @@
 // when UNITY_HOST_REDIRECT holds "<that host>=http://127.0.0.1:8471".
 using System;
 using System.Globalization;
-using System.Threading;
 
 namespace StandIns
 {
@@ -22,10 +21,7 @@ namespace StandIns
             server.Start(port);
             Console.WriteLine("Licence stand-in listening on " + server.Address + "/ (every key: not valid)");
 
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-            stop.Wait();
-            server.Stop();
+            LocalListener.RunUntilCtrlC(server.Stop);
             return 0;
         }
     }

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace StandIns
@@ -100,6 +101,15 @@ namespace StandIns
             {
                 // The game went away mid-answer; nothing to tell it.
             }
+        }
+
+        /// <summary>Keeps a stand-in program running until Ctrl+C, then runs stop.</summary>
+        public static void RunUntilCtrlC(Action stop)
+        {
+            var stopped = new ManualResetEventSlim();
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stopped.Set(); };
+            stopped.Wait();
+            stop();
         }
     }
 }

@@ -6,7 +6,6 @@
 //   {"endpoint":"http://127.0.0.1:8470/market"}
 using System;
 using System.Globalization;
-using System.Threading;
 
 namespace StandIns
 {
@@ -23,10 +22,7 @@ namespace StandIns
             Console.WriteLine("Market stand-in listening on " + server.Address);
             Console.WriteLine("market.json: {\"endpoint\":\"" + server.Address + "\"}");
 
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-            stop.Wait();
-            server.Stop();
+            LocalListener.RunUntilCtrlC(server.Stop);
             return 0;
         }
     }

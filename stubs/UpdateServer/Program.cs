@@ -5,7 +5,6 @@
 // Then start the game with the update address pointing at the printed version file.
 using System;
 using System.Globalization;
-using System.Threading;
 
 namespace StandIns
 {
@@ -33,10 +32,7 @@ namespace StandIns
             Console.WriteLine("Update stand-in listening on http://127.0.0.1:" + port + "/");
             Console.WriteLine("Version file: " + server.ManifestUrl);
 
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-            stop.Wait();
-            server.Stop();
+            LocalListener.RunUntilCtrlC(server.Stop);
             return 0;
         }
     }
