@@ -42,14 +42,16 @@ public static class SapiSpeech
     }
 
     /// <summary>
-    /// Says a line and lasts as long as saying it takes at the speech pace from the settings, by
-    /// the same estimate the scenes use.
+    /// Says a line as a caption and lasts as long as saying it takes at the speech pace from the
+    /// settings, by the same estimate the scenes use.
     /// </summary>
     public static IEnumerator SpeakAndWait(string text)
     {
-        Speak(text);
         if (string.IsNullOrEmpty(text)) yield break;
-        yield return new WaitForSeconds(SceneDialogue.EstimateSeconds(text));
+        float seconds = SceneDialogue.EstimateSeconds(text);
+        ScreenText.Show(text, seconds);
+        Speak(text);
+        yield return new WaitForSeconds(seconds);
     }
 
     /// <summary>

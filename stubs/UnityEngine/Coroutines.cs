@@ -63,6 +63,30 @@ namespace UnityEngine
         /// <summary>Ended: ran out, was stopped, threw, or its object went.</summary>
         internal bool finished;
 
+        /// <summary>
+        /// Where it stands among the waiting coroutines, as the engine keeps them: by the time its
+        /// wait falls due (the time it began waiting, or for WaitForSeconds the time it ends), then
+        /// by the order in which they began waiting. A wait checked every frame begins again each
+        /// frame.
+        /// </summary>
+        private float dueTime;
+        private long queued;
+        private bool polled;
+        private static long queueCount;
+
+        internal static int ByDue(Coroutine a, Coroutine b)
+        {
+            int byTime = a.dueTime.CompareTo(b.dueTime);
+            return byTime != 0 ? byTime : a.queued.CompareTo(b.queued);
+        }
+
+        private void Queue(object yielded)
+        {
+            dueTime = yielded is WaitForSeconds w ? Time.time + w.seconds : Time.time;
+            polled = yielded is YieldInstruction && !(yielded is WaitForSeconds);
+            queued = ++queueCount;
+        }
+
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
@@ -99,7 +123,15 @@ namespace UnityEngine
                         Stop();
                         return;
                     }
-                    if (!ready) return;
+                    if (!ready)
+                    {
+                        if (polled)
+                        {
+                            dueTime = Time.time;
+                            queued = ++queueCount;
+                        }
+                        return;
+                    }
                     waitFor = null;
                 }
                 IEnumerator top = stack.Peek();
@@ -114,6 +146,7 @@ namespace UnityEngine
                         continue;
                     }
                     waitFor = WaitFor(top.Current);
+                    if (waitFor != null) Queue(top.Current);
                 }
                 catch (Exception e)
                 {

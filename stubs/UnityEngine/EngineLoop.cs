@@ -113,7 +113,9 @@ namespace UnityEngine
 
             Physics.AfterUpdate();
 
-            foreach (Coroutine c in coroutines.ToArray())
+            Coroutine[] waiting = coroutines.ToArray();
+            Array.Sort(waiting, Coroutine.ByDue);
+            foreach (Coroutine c in waiting)
             {
                 if (!c.finished) c.Run();
             }
