@@ -71,7 +71,6 @@ namespace UnityEngine
         /// </summary>
         private float dueTime;
         private long queued;
-        private bool polled;
         private static long queueCount;
 
         internal static int ByDue(Coroutine a, Coroutine b)
@@ -80,10 +79,9 @@ namespace UnityEngine
             return byTime != 0 ? byTime : a.queued.CompareTo(b.queued);
         }
 
-        private void Queue(object yielded)
+        private void Queue(float due)
         {
-            dueTime = yielded is WaitForSeconds w ? Time.time + w.seconds : Time.time;
-            polled = yielded is YieldInstruction && !(yielded is WaitForSeconds);
+            dueTime = due;
             queued = ++queueCount;
         }
 
@@ -125,11 +123,8 @@ namespace UnityEngine
                     }
                     if (!ready)
                     {
-                        if (polled)
-                        {
-                            dueTime = Time.time;
-                            queued = ++queueCount;
-                        }
+                        // What was yielded is still the top's Current while it waits.
+                        if (stack.Peek().Current is YieldInstruction and not WaitForSeconds) Queue(Time.time);
                         return;
                     }
                     waitFor = null;
@@ -146,7 +141,7 @@ namespace UnityEngine
                         continue;
                     }
                     waitFor = WaitFor(top.Current);
-                    if (waitFor != null) Queue(top.Current);
+                    if (waitFor != null) Queue(top.Current is WaitForSeconds w ? Time.time + w.seconds : Time.time);
                 }
                 catch (Exception e)
                 {
