@@ -537,8 +537,9 @@ public class BattleEngine
             return;
         }
 
-        int damage = CalculateDamage(attacker, defender, definition, effectiveness, out bool critical);
-        defender.whisp.TakeDamage(damage);
+        int healthBefore = defender.whisp.currentHp;
+        defender.whisp.TakeDamage(CalculateDamage(attacker, defender, definition, effectiveness, out bool critical));
+        int damage = healthBefore - defender.whisp.currentHp;
 
         if (critical)
         {
@@ -1099,13 +1100,13 @@ public class BattleEngine
             {
                 lines.Add(new BattleLine(Taal.Tekst("You both walked away from it.")));
             }
-            else if (playerGivesUp)
+            else if (SpeakingForOpponent ? opponentGivesUp : playerGivesUp)
             {
                 lines.Add(new BattleLine(Taal.Tekst("You gave the battle up.")));
             }
             else
             {
-                lines.Add(new BattleLine(Taal.Tekst("{0} gave the battle up.", Opponent.trainerName)));
+                lines.Add(new BattleLine(Taal.Tekst("{0} gave the battle up.", (SpeakingForOpponent ? Player : Opponent).trainerName)));
             }
             IsOver = true;
             // When both sides give up, the player does not win.

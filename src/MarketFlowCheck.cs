@@ -76,7 +76,7 @@ public class MarketFlowCheck : MonoBehaviour
 
         Ok("the marketplace took us on", register.Ok, register.Spoken);
         Ok("and there are credits on the account", register.Balance > 0, register.Balance.ToString());
-        if (!register.Ok) { PutTheFolderBack(); yield break; }
+        if (!register.Ok) { PutTheFolderBack(); Application.Quit(1); yield break; }
 
         // ----- sync -----
         Debug.Log("2  Handing over the catch chain");

@@ -6,7 +6,7 @@ public class PlayerInteractor : MonoBehaviour
 
     void Update()
     {
-        if (GameplayInput.Blocked) return;
+        if (GameplayInput.Blocked || DialogueGate.IsSpeaking) return;
         if (GameplayInput.ScreenJustClosed) return;
 
         bool returnPressed = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);

@@ -51,8 +51,10 @@ namespace UnityEngine
     /// the terminal sends is down for one frame and held for a moment after (0.55 s after a first
     /// press, 0.1 s after a repeat, so the terminal's auto-repeat keeps it held). Shift, Ctrl and Alt,
     /// as the terminal reports them with a key, are LeftShift, LeftControl and LeftAlt down and held
-    /// in that key's frame.
-    /// Ctrl+C stays the terminal's interrupt. There is no mouse and no joystick.
+    /// in that key's frame. While keys are read, the terminal is asked (xterm's modifyOtherKeys) to
+    /// report the modified keys it can't otherwise tell apart, such as Ctrl+Shift+B, as
+    /// ESC [ 27 ; mod ; code ~ or ESC [ code ; mod u (mod is 1, +1 Shift, +2 Alt, +4 Ctrl); each is
+    /// read as its key with those modifiers. Ctrl+C is a key too. There is no mouse and no joystick.
     /// </summary>
     public static class Input
     {
@@ -203,6 +205,13 @@ namespace UnityEngine
         internal static void StartTerminal()
         {
             if (reader != null || Console.IsInputRedirected) return;
+            Console.TreatControlCAsInput = true;
+            if (!Console.IsOutputRedirected)
+            {
+                Console.Out.Write("\u001b[>4;1m");
+                Console.Out.Flush();
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => Console.Out.Write("\u001b[>4m");
+            }
             reader = new Thread(ReadKeys) { IsBackground = true, Name = "terminal keys" };
             reader.Start();
         }
@@ -211,7 +220,19 @@ namespace UnityEngine
         {
             try
             {
-                while (true) terminal.Enqueue(Console.ReadKey(true));
+                while (true)
+                {
+                    List<ConsoleKeyInfo> read = new List<ConsoleKeyInfo> { Console.ReadKey(true) };
+                    // The rest of a sequence comes with its ESC; a key typed after Escape comes later.
+                    while (read[0].Key == ConsoleKey.Escape && SentWithIt())
+                    {
+                        read.Add(Console.ReadKey(true));
+                        char c = read[read.Count - 1].KeyChar;
+                        if (read.Count == 2 ? c != '[' : !char.IsDigit(c) && c != ';') break;
+                    }
+                    if (read.Count > 3 && Chord(read, out ConsoleKeyInfo chord)) terminal.Enqueue(chord);
+                    else foreach (ConsoleKeyInfo info in read) terminal.Enqueue(info);
+                }
             }
             catch (InvalidOperationException)
             {
@@ -219,6 +240,38 @@ namespace UnityEngine
             catch (IOException)
             {
             }
+        }
+
+        private static bool SentWithIt()
+        {
+            if (!Console.KeyAvailable) Thread.Sleep(20);
+            return Console.KeyAvailable;
+        }
+
+        /// <summary>ESC [ 27 ; mod ; code ~ or ESC [ code ; mod u as the key it stands for.</summary>
+        private static bool Chord(List<ConsoleKeyInfo> read, out ConsoleKeyInfo chord)
+        {
+            chord = default;
+            StringBuilder text = new StringBuilder();
+            for (int i = 2; i < read.Count - 1; i++) text.Append(read[i].KeyChar);
+            string[] numbers = text.ToString().Split(';');
+            char last = read[read.Count - 1].KeyChar;
+            int code, mod = 1;
+            if (last == '~' && numbers.Length == 3 && numbers[0] == "27")
+            {
+                if (!int.TryParse(numbers[1], out mod) || !int.TryParse(numbers[2], out code)) return false;
+            }
+            else if (last != 'u' || numbers.Length > 2 || !int.TryParse(numbers[0], out code)
+                || (numbers.Length == 2 && !int.TryParse(numbers[1], out mod))) return false;
+            bool shift = ((mod - 1) & 1) != 0, alt = ((mod - 1) & 2) != 0, control = ((mod - 1) & 4) != 0;
+            char c = (char)code;
+            ConsoleKey key = char.IsAsciiLetter(c) ? ConsoleKey.A + (char.ToUpperInvariant(c) - 'A')
+                : char.IsAsciiDigit(c) ? ConsoleKey.D0 + (c - '0')
+                : code == 13 ? ConsoleKey.Enter : code == 27 ? ConsoleKey.Escape : code == 9 ? ConsoleKey.Tab
+                : code == 8 || code == 127 ? ConsoleKey.Backspace : code == 32 ? ConsoleKey.Spacebar : 0;
+            char typed = control ? '\0' : shift ? char.ToUpperInvariant(c) : c;
+            chord = new ConsoleKeyInfo(typed, key, shift, alt, control);
+            return true;
         }
     }
 

@@ -95,6 +95,42 @@ public class EngineJobsTests
     }
 
     [Fact]
+    public void EnterEndsTheLineOfTheNpcInFrontInsteadOfStartingItAgain()
+    {
+        TestWorld.Fresh();
+        GameSession.IsActive = true;
+        // Screen reader mode with a player there: the line waits for Enter, without a limit.
+        DialogueAdvance.PretendPlayerPresentForTesting = true;
+        try
+        {
+            NewPlayer(new Vector3(0f, 1f, 0f));
+            GameObject npcObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            npcObject.transform.position = new Vector3(0f, 1f, 2f);
+            NPC npc = npcObject.AddComponent<NPC>();
+            npc.npcName = "Ada";
+            npc.spokenFallback = "Mind the step.";
+            npc.setsFlagOnInteract = "talked_to_ada";
+            TestWorld.Frames(2, Dt);
+
+            Input.Press(KeyCode.Return);
+            TestWorld.Frames(30, Dt);
+            Assert.True(DialogueGate.IsSpeaking);
+            int spokenAt = SapiSpeech.LastSpokenFrame;
+
+            Input.Press(KeyCode.Return);
+            TestWorld.Frames(2, Dt);
+            Assert.Equal(spokenAt, SapiSpeech.LastSpokenFrame);
+            Assert.False(DialogueGate.IsSpeaking);
+            Assert.True(GameFlags.IsSet("talked_to_ada"));
+        }
+        finally
+        {
+            DialogueAdvance.PretendPlayerPresentForTesting = null;
+            GameSession.IsActive = false;
+        }
+    }
+
+    [Fact]
     public void ADialogueClipIsReadFromItsWavFileAndAMissingOneIsNull()
     {
         TestWorld.Fresh();
