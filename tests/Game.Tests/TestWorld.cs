@@ -28,6 +28,7 @@ public static class TestWorld
     {
         const BindingFlags Any = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         typeof(AccessibleMenu).GetProperty("IsOpen", Any).SetValue(null, false);
+        typeof(AccessibleMenu).GetProperty("LastClosedFrame", Any).SetValue(null, -1);
         typeof(NameEntry).GetProperty("IsOpen", Any).SetValue(null, false);
         typeof(ScreenOverlay).GetField("openCount", Any).SetValue(null, 0);
         typeof(UpdateCheck).GetField("busy", Any).SetValue(null, false);

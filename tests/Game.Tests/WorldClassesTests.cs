@@ -90,6 +90,39 @@ public class WorldClassesTests : IDisposable
     }
 
     [Fact]
+    public void TheMoveTutorInRuponPutsBackAForgottenMoveAndSaysSoWhenThereIsNone()
+    {
+        GameObject player = new GameObject("Player");
+        player.AddComponent<CharacterController>();
+        player.AddComponent<PlayerInteractor>();
+        LevelLoader loader = new GameObject("Game").AddComponent<LevelLoader>();
+        loader.player = player.transform;
+        WhispInstance young = WhispInstance.Create("Kindlepaw", 3);
+        WhispInstance older = WhispInstance.Create("Kindlepaw", 9);
+        older.moves.RemoveAll(move => move.moveName == "Ember");
+        PlayerParty.RestoreAll(new[] { young, older });
+        Assert.True(loader.LoadRoom("rupon_town"));
+        Transform tutor = UnityEngine.Object.FindObjectsOfType<MoveTutorNpc>().Single().transform;
+        player.transform.position = tutor.position + new Vector3(0f, 0f, -1.5f);
+        TestWorld.Frames(2);
+
+        // Enter speaks her greeting, and Enter again goes on from it to her question.
+        Input.Press(KeyCode.Return);
+        TestWorld.Frames(2);
+        Assert.True(DialogueGate.IsSpeaking);
+        Input.Press(KeyCode.Return);
+        Assert.True(TestWorld.Until(() => AccessibleMenu.IsOpen));
+        Assert.True(AccessibleMenu.Choose("Kindlepaw, level 3, nothing to put back"));
+        Assert.StartsWith("Kindlepaw already knows everything it is old enough to know.", SapiSpeech.LastSpoken);
+        Assert.True(AccessibleMenu.Choose("Kindlepaw, level 9, one move to put back"));
+        Assert.StartsWith("Ember", AccessibleMenu.OpenOptions[0]);
+        AccessibleMenu.Choose(AccessibleMenu.OpenOptions[0]);
+
+        Assert.True(older.KnowsMove("Ember"));
+        Assert.StartsWith("Kindlepaw remembered Ember.", SapiSpeech.LastSpoken);
+    }
+
+    [Fact]
     public void ThePcBankTakesCreditsInAndPaysThemOut()
     {
         PlayerWallet.Reset();
