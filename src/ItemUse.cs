@@ -60,7 +60,7 @@ public static class ItemUse
         if (!string.IsNullOrEmpty(item.curesStatus))
             return Taal.Tekst("{0} is not {1}.", target.DisplayName, StatusConditions.SpokenName(item.curesStatus));
         if (item.healAmount <= 0)
-            return Taal.Tekst("{0} has no use for the {1}.", target.DisplayName, item.name);
+            return Taal.Tekst("{0} has no use for the {1}.", target.DisplayName, Taal.Tekst(item.name));
         return Taal.Tekst("{0} is already at full health.", target.DisplayName);
     }
 
@@ -83,7 +83,7 @@ public static class ItemUse
         // Used up, whichever of the two it did.
         PlayerInventory.Remove(item);
 
-        var lines = new List<string> { Taal.Tekst("You used the {0}.", item.name) };
+        var lines = new List<string> { Taal.Tekst("You used the {0}.", Taal.Tekst(item.name)) };
         if (curing) lines.Add(Taal.Tekst("{0} is no longer {1}.",
             target.DisplayName, StatusConditions.SpokenName(hadStatus)));
         if (healing) lines.Add(Taal.Tekst("{0} recovered {1} health, and now has {2} of {3}.",
@@ -102,7 +102,7 @@ public static class ItemUse
         // Spent only if the change happened.
         PlayerInventory.Remove(item);
 
-        return Taal.Tekst("You used the {0}.", item.name) + " "
+        return Taal.Tekst("You used the {0}.", Taal.Tekst(item.name)) + " "
             + Taal.Tekst("What? {0} is changing!", before) + " "
             + Taal.Tekst("It grew into {0}!", after);
     }

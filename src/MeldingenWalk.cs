@@ -314,7 +314,7 @@ public class MeldingenWalk : RoomWalker
         Detail("op het scherm bij het aanspreken: " + opHetScherm);
         Detail("en wat er klonk: " + Herhaling.LaatsteSoort + (begroetingsClip == null ? " (geen opname)" : " -- " + begroetingsClip.name + ", " + begroetingsClip.length.ToString("0.0") + " s"));
         Meld("er staan woorden op het scherm als je hem aanspreekt", !string.IsNullOrEmpty(opHetScherm));
-        Meld("en zijn naam staat ervoor", ScreenText.History.Count > 0 && ScreenText.History[0].StartsWith("Market Trader Ottril: "),
+        Meld("en zijn naam staat ervoor", ScreenText.History.Count > 0 && ScreenText.History[0].StartsWith(Taal.Tekst("Market Trader Ottril") + ": "),
              ScreenText.History.Count > 0 ? ScreenText.History[0] : "niets getoond");
         Meld("zijn begroeting klinkt als een OPNAME en niet als schermlezer",
              begroetingsClip != null && Herhaling.LaatsteSoort != ScreenText.Voice.Screenreader,

@@ -77,7 +77,7 @@ public static class ShopMenu
                 : Capitalised(effect);
 
             string entry = Taal.Tekst("{0}, {1} credits. {2}",
-                item.name, item.price, line);
+                Taal.Tekst(item.name), item.price, line);
 
             // An unaffordable item stays listed, so menu indexes still match stock. Buy checks the
             // wallet again when it is chosen.
@@ -118,13 +118,13 @@ public static class ShopMenu
         {
             OpenBuy(shopName, stock,
                 Taal.Tekst("You cannot afford the {0}. It costs {1} credits and you have {2}",
-                    item.name, item.price, PlayerWallet.Credits), onClosed);
+                    Taal.Tekst(item.name), item.price, PlayerWallet.Credits), onClosed);
             return;
         }
 
         QuantityWheel.Open(
             Taal.Tekst("How many? The {0} is {1} credits, and you have {2}",
-                item.name, item.price, PlayerWallet.Credits),
+                Taal.Tekst(item.name), item.price, PlayerWallet.Credits),
             affordable,
             item.price,
             "all you can afford",
@@ -179,10 +179,10 @@ public static class ShopMenu
         return howMany > 1
             ? Taal.Tekst(bought ? "You bought {0}, {1} of them, for {2} credits."
                                 : "You sold {0}, {1} of them, for {2} credits.",
-                name, howMany, total)
+                Taal.Tekst(name), howMany, total)
             : Taal.Tekst(bought ? "You bought a {0} for {1} credits."
                                 : "You sold a {0} for {1} credits.",
-                name, total);
+                Taal.Tekst(name), total);
     }
 
     /// <summary>
@@ -229,8 +229,8 @@ public static class ShopMenu
                 sellable.Add(pile);
                 choices.Add(pile.count > 1
                     ? Taal.Tekst("{0}, {1} of them, worth {2} credits each",
-                        pile.item.name, pile.count, worth)
-                    : Taal.Tekst("{0}, worth {1} credits", pile.item.name, worth));
+                        Taal.Tekst(pile.item.name), pile.count, worth)
+                    : Taal.Tekst("{0}, worth {1} credits", Taal.Tekst(pile.item.name), worth));
             }
         }
 
@@ -267,7 +267,7 @@ public static class ShopMenu
             {
                 QuantityWheel.Open(
                     Taal.Tekst("How many? The {0} fetches {1} credits each, and you have {2}",
-                        chosen.item.name, price, chosen.count),
+                        Taal.Tekst(chosen.item.name), price, chosen.count),
                     chosen.count,
                     price,
                     "all you have",
@@ -312,7 +312,7 @@ public static class ShopMenu
         {
             OpenSell(shopName, stock,
                 Taal.Tekst("You are not carrying a {0} any more. You have {1} credits",
-                    item.name, PlayerWallet.Credits), onClosed);
+                    Taal.Tekst(item.name), PlayerWallet.Credits), onClosed);
             return;
         }
 

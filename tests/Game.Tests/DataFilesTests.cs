@@ -180,6 +180,83 @@ public class DataFilesTests
         Assert.Equal("Settings", AccessibleMenu.CurrentTitle);
     }
 
+    /// <summary>
+    /// The quoted texts written as the first argument of Taal.Tekst in src/: a literal, literals
+    /// joined with +, or either side of a ?: choice.
+    /// </summary>
+    static HashSet<string> LiteralTaalKeys()
+    {
+        var keys = new HashSet<string>();
+        foreach (string file in Directory.GetFiles(SourceFolder(), "*.cs"))
+        {
+            string code = File.ReadAllText(file);
+            for (int at = code.IndexOf("Taal.Tekst(", StringComparison.Ordinal); at >= 0;
+                 at = code.IndexOf("Taal.Tekst(", at + 1, StringComparison.Ordinal))
+            {
+                int i = at + "Taal.Tekst(".Length, depth = 0;
+                bool joined = false;
+                string last = null;
+                while (i < code.Length)
+                {
+                    char c = code[i];
+                    if (c == '/' && code[i + 1] == '/') { i = code.IndexOf('\n', i); continue; }
+                    if (c == '\'') { i = code.IndexOf('\'', i + (code[i + 1] == '\\' ? 3 : 2)) + 1; continue; }
+                    if (c == '"' || (c == '@' && code[i + 1] == '"') || c == '$')
+                    {
+                        string text = ReadLiteral(code, ref i);
+                        if (depth == 0 && c != '$')
+                        {
+                            if (joined && last != null) { keys.Remove(last); text = last + text; }
+                            keys.Add(last = text);
+                        }
+                        joined = false;
+                        continue;
+                    }
+                    if (c == '(' || c == '[' || c == '{') depth++;
+                    else if (c == ')' || c == ']' || c == '}') { if (depth-- == 0) break; }
+                    else if (c == ',' && depth == 0) break;
+                    if (c == '+') joined = true;
+                    else if (!char.IsWhiteSpace(c)) { joined = false; last = null; }
+                    i++;
+                }
+            }
+        }
+        return keys;
+    }
+
+    /// <summary>The value of the string literal that starts at i, and i moved past it.</summary>
+    static string ReadLiteral(string code, ref int i)
+    {
+        bool verbatim = code[i] == '@' || code[i + 1] == '@';
+        i = code.IndexOf('"', i) + 1;
+        var text = new System.Text.StringBuilder();
+        for (; code[i] != '"' || (verbatim && code[i + 1] == '"'); i++)
+        {
+            if (verbatim && code[i] == '"') { text.Append('"'); i++; }
+            else if (!verbatim && code[i] == '\\')
+            {
+                char e = code[++i];
+                if (e == 'u') { text.Append((char)Convert.ToInt32(code.Substring(i + 1, 4), 16)); i += 4; }
+                else text.Append(e == 'n' ? '\n' : e == 't' ? '\t' : e == 'r' ? '\r' : e == '0' ? '\0' : e);
+            }
+            else text.Append(code[i]);
+        }
+        i++;
+        return text.ToString();
+    }
+
+    [Fact]
+    public void EveryTextWrittenIntoTaalTekstHasItsDutch()
+    {
+        TestWorld.Fresh();
+        Taal.HerlaadVoorTesten();
+        var dutch = Taal.AlleRegels.ToDictionary(r => r.Key, r => r.Value);
+        HashSet<string> keys = LiteralTaalKeys();
+        Assert.True(keys.Count > 1000, keys.Count + " texts found");
+
+        Assert.DoesNotContain(keys, k => !dutch.TryGetValue(k, out string nl) || string.IsNullOrEmpty(nl));
+    }
+
     [Fact]
     public void TheChangelogMenuReadsItsEntries()
     {
