@@ -28,6 +28,17 @@ public class EngineJobsTests
         return player;
     }
 
+    /// <summary>A person with a line of her own, as LevelLoader places one.</summary>
+    static NPC Ada(Vector3 at)
+    {
+        GameObject npcObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        npcObject.transform.position = at;
+        NPC npc = npcObject.AddComponent<NPC>();
+        npc.npcName = "Ada";
+        npc.spokenFallback = "Mind the step.";
+        return npc;
+    }
+
     [Fact]
     public void AWallStopsThePlayerAndTheBumpIsSpoken()
     {
@@ -70,11 +81,7 @@ public class EngineJobsTests
         try
         {
             NewPlayer(new Vector3(0f, 1f, 0f));
-            GameObject npcObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            npcObject.transform.position = new Vector3(0f, 1f, 4f);
-            NPC npc = npcObject.AddComponent<NPC>();
-            npc.npcName = "Ada";
-            npc.spokenFallback = "Mind the step.";
+            GameObject npcObject = Ada(new Vector3(0f, 1f, 4f)).gameObject;
             TestWorld.Frames(2, Dt);
 
             // Four metres on, its edge is 3.5 m away: beyond the 3 m reach.
@@ -104,12 +111,7 @@ public class EngineJobsTests
         try
         {
             NewPlayer(new Vector3(0f, 1f, 0f));
-            GameObject npcObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            npcObject.transform.position = new Vector3(0f, 1f, 2f);
-            NPC npc = npcObject.AddComponent<NPC>();
-            npc.npcName = "Ada";
-            npc.spokenFallback = "Mind the step.";
-            npc.setsFlagOnInteract = "talked_to_ada";
+            Ada(new Vector3(0f, 1f, 2f)).setsFlagOnInteract = "talked_to_ada";
             TestWorld.Frames(2, Dt);
 
             Input.Press(KeyCode.Return);
