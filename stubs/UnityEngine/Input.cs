@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace UnityEngine
@@ -230,7 +231,7 @@ namespace UnityEngine
                         char c = read[read.Count - 1].KeyChar;
                         if (read.Count == 2 ? c != '[' : !char.IsDigit(c) && c != ';') break;
                     }
-                    if (read.Count > 3 && Chord(read, out ConsoleKeyInfo chord)) terminal.Enqueue(chord);
+                    if (Chord(read, out ConsoleKeyInfo chord)) terminal.Enqueue(chord);
                     else foreach (ConsoleKeyInfo info in read) terminal.Enqueue(info);
                 }
             }
@@ -248,21 +249,20 @@ namespace UnityEngine
             return Console.KeyAvailable;
         }
 
+        /// <summary>What follows the ESC of a chord: [ 27 ; mod ; code ~ or [ code ; mod u.</summary>
+        private static readonly Regex ChordForm =
+            new Regex(@"^\[(?:27;(?<mod>\d{1,3});(?<code>\d{1,7})~|(?<code>\d{1,7})(?:;(?<mod>\d{1,3}))?u)$");
+
         /// <summary>ESC [ 27 ; mod ; code ~ or ESC [ code ; mod u as the key it stands for.</summary>
         private static bool Chord(List<ConsoleKeyInfo> read, out ConsoleKeyInfo chord)
         {
             chord = default;
             StringBuilder text = new StringBuilder();
-            for (int i = 2; i < read.Count - 1; i++) text.Append(read[i].KeyChar);
-            string[] numbers = text.ToString().Split(';');
-            char last = read[read.Count - 1].KeyChar;
-            int code, mod = 1;
-            if (last == '~' && numbers.Length == 3 && numbers[0] == "27")
-            {
-                if (!int.TryParse(numbers[1], out mod) || !int.TryParse(numbers[2], out code)) return false;
-            }
-            else if (last != 'u' || numbers.Length > 2 || !int.TryParse(numbers[0], out code)
-                || (numbers.Length == 2 && !int.TryParse(numbers[1], out mod))) return false;
+            for (int i = 1; i < read.Count; i++) text.Append(read[i].KeyChar);
+            Match form = ChordForm.Match(text.ToString());
+            if (!form.Success) return false;
+            int code = int.Parse(form.Groups["code"].Value);
+            int mod = form.Groups["mod"].Success ? int.Parse(form.Groups["mod"].Value) : 1;
             bool shift = ((mod - 1) & 1) != 0, alt = ((mod - 1) & 2) != 0, control = ((mod - 1) & 4) != 0;
             char c = (char)code;
             ConsoleKey key = char.IsAsciiLetter(c) ? ConsoleKey.A + (char.ToUpperInvariant(c) - 'A')
