@@ -255,6 +255,15 @@ public class DataFilesTests
         Assert.True(keys.Count > 1000, keys.Count + " texts found");
 
         Assert.DoesNotContain(keys, k => !dutch.TryGetValue(k, out string nl) || string.IsNullOrEmpty(nl));
+
+        // With a girl rival the Dutch is looked up under her wording, so each of those has its own.
+        var herLines = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Taal.ZijPad)).RootElement
+            .GetProperty("regels").EnumerateArray().Select(r => r.GetProperty("hij").GetString()).ToList();
+        Assert.True(herLines.Count > 20, herLines.Count + " lines for her");
+        Taal.Kies(Taal.Keuze.Nederlands);
+        RivalProgress.Gender = RivalProgress.Girl;
+        try { Assert.DoesNotContain(herLines, hij => !Taal.IsVertaald(hij)); }
+        finally { RivalProgress.Gender = RivalProgress.Boy; Taal.Kies(Taal.Keuze.Engels); }
     }
 
     [Fact]
