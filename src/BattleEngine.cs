@@ -1106,7 +1106,7 @@ public class BattleEngine
             }
             else
             {
-                lines.Add(new BattleLine(Taal.Tekst("{0} gave the battle up.", (SpeakingForOpponent ? Player : Opponent).trainerName)));
+                lines.Add(new BattleLine(Taal.Tekst("{0} gave the battle up.", (playerGivesUp ? Player : Opponent).trainerName)));
             }
             IsOver = true;
             // When both sides give up, the player does not win.
