@@ -35,6 +35,9 @@ public class LabFinale : MonoBehaviour
     /// </summary>
     static bool running;
 
+    /// <summary>True once this copy has taken the shared guard and started the finale.</summary>
+    bool ownsRun;
+
     /// <summary>True while the invitation is set and the meeting has not happened.</summary>
     public static bool Waiting => GameFlags.IsSet(InvitedFlag) && !GameFlags.IsSet(DoneFlag);
 
@@ -46,7 +49,17 @@ public class LabFinale : MonoBehaviour
 
         yield return null;
         running = true;
+        ownsRun = true;
         StartCoroutine(Run());
+    }
+
+    void OnDestroy()
+    {
+        // A finale cut short by the lab unloading releases the guard and the cutscene state.
+        if (!ownsRun || !running)
+            return;
+        running = false;
+        GameplayInput.CutscenePlaying = false;
     }
 
     /// <summary>

@@ -6,8 +6,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The world classes through their callers: Enter on a person, the bed and the blackout, the bank
-/// at the PC, the shop's amount wheel, a quick key, the help, the party's details and the battle dice.
+/// The world classes through their callers: Enter on a person, the bed and the blackout, the lab's
+/// finale, the bank at the PC, the shop's amount wheel, a quick key, the help, the party's details
+/// and the battle dice.
 /// </summary>
 public class WorldClassesTests : IDisposable
 {
@@ -120,6 +121,33 @@ public class WorldClassesTests : IDisposable
 
         Assert.True(older.KnowsMove("Ember"));
         Assert.StartsWith("Kindlepaw remembered Ember.", SapiSpeech.LastSpoken);
+    }
+
+    [Fact]
+    public void TheLabFinaleLeftHalfwayPlaysAgainOnTheNextVisit()
+    {
+        LevelLoader loader = new GameObject("Game").AddComponent<LevelLoader>();
+        loader.player = new GameObject("Player").transform;
+        PlayerParty.RestoreAll(new[] { WhispInstance.Create("Kindlepaw", 5) });
+        GameFlags.RestoreAll(new[] { LabFinale.InvitedFlag });
+        int started = 0;
+        void Count(string line, string stack, LogType type) { if (line == "Lab finale: starting.") started++; }
+        Application.logMessageReceived += Count;
+        try
+        {
+            Assert.True(loader.LoadRoom("testtown_lab"));
+            Assert.True(TestWorld.Until(() => started == 1, 5f));
+            // Out through the door while the professor is still talking, and straight back.
+            Assert.True(loader.LoadRoom("testtown"));
+            TestWorld.Frames(2);
+            Assert.True(loader.LoadRoom("testtown_lab"));
+            Assert.True(TestWorld.Until(() => started == 2, 5f));
+        }
+        finally
+        {
+            Application.logMessageReceived -= Count;
+            GameFlags.RestoreAll(null);
+        }
     }
 
     [Fact]
