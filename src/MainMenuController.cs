@@ -208,7 +208,7 @@ public class MainMenuController : MonoBehaviour
             {
                 // The guard keeps a second menu from opening if one is already showing when the
                 // check ends.
-                if (!AccessibleMenu.IsOpen) { OpenMainMenu(); }
+                if (!AccessibleMenu.IsOpen && !GameSession.IsActive) { OpenMainMenu(); }
             });
         }
 

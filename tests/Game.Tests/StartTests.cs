@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -42,10 +45,45 @@ public class StartTests
         PressAndSettle(KeyCode.Return);
         PressAndSettle(KeyCode.UpArrow);
         PressAndSettle(KeyCode.Return);                      // New Game
+        PressAndSettle(KeyCode.UpArrow);
         PressAndSettle(KeyCode.Return);                      // slot 1
         Assert.StartsWith("How are you going to play?", AccessibleMenu.CurrentTitle);
         PressAndSettle(KeyCode.DownArrow);                   // from mouse and keyboard to the controller
         PressAndSettle(KeyCode.Return);
         Assert.Equal(AudioSettings.Controls.Controller, AudioSettings.ControlScheme);
+    }
+
+    [Fact]
+    public void AQuietUpdateCheckEndingAfterContinueLeavesTheGameWithoutTheMainMenu()
+    {
+        FirstStart();
+        LevelLoader.Instance.LoadRoom(LevelLoader.Instance.startingRoom);
+        SaveSystem.Save(1);
+        // A server on this machine that says nothing until it hangs up.
+        TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        DevStart.ReadCommandLine(new[] { "-updateurl", "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/version.json" });
+        PressAndSettle(KeyCode.Return);                      // English
+        PressAndSettle(KeyCode.Return);                      // the screen reader, and the quiet check begins
+        PressAndSettle(KeyCode.UpArrow);
+        PressAndSettle(KeyCode.Return);                      // Continue Game
+        PressAndSettle(KeyCode.UpArrow);
+        PressAndSettle(KeyCode.Return);                      // slot 1
+        Assert.True(GameSession.IsActive);
+        Assert.False(AccessibleMenu.IsOpen);
+
+        silent.AcceptTcpClient().Close();
+        silent.Stop();
+        FieldInfo busy = typeof(UpdateCheck).GetField("busy", BindingFlags.Static | BindingFlags.NonPublic);
+        for (int i = 0; i < 1000 && (bool)busy.GetValue(null); i++)
+        {
+            TestWorld.Frames(1);
+            System.Threading.Thread.Sleep(10);
+        }
+        TestWorld.Frames(3);
+        DevStart.ReadCommandLine(new string[0]);
+        GameSession.IsActive = false;
+        Assert.False((bool)busy.GetValue(null));
+        Assert.False(AccessibleMenu.IsOpen);
     }
 }
