@@ -55,7 +55,7 @@ public class MarketDuoCheck : MonoBehaviour
     {
         // These two counters alone decide the exit code.
         if (isTrue) { passed++; Debug.Log("  OK    " + what); return; }
-        failed++; Debug.LogError("  FAIL  " + what + (extra.Length > 0 ? "  (" + extra + ")" : ""));
+        failed++; Debug.LogError("  FAIL  " + what + (!string.IsNullOrEmpty(extra) ? "  (" + extra + ")" : ""));
     }
 
     /// <summary>A row that carries a sentence -- the server's, as it would be
@@ -451,7 +451,7 @@ public class MarketDuoCheck : MonoBehaviour
                     if (w.uniqueId == x.whisp_uid) alreadyHeld++;
                 }
             }
-        Ok("nog eens ophalen levert niets nieuws op", alreadyHeld <= waiting.Whisps.Length, "");
+        Ok("nog eens ophalen levert niets nieuws op", alreadyHeld == waiting.Whisps.Length, "");
         Ok("en er is er niet ineens een tweede bijgekomen", WhispStorage.Stored.Count == 1,
             WhispStorage.Stored.Count.ToString());
 
