@@ -268,8 +268,9 @@ public class MarketFlowCheck : MonoBehaviour
 
         // And the other game must not be able to walk off with it.
         done = false;
-        // The list from step 7 is reused, so the second game asks while the first game's party is
-        // shown as held. The listed animal must still not be handed to it.
+        // The list from step 7 is reused without the withdrawn animal, so the second game asks as if
+        // it does not hold it. The listed animal must still not be handed to it.
+        have.Remove(secondUid);
         MarketClient.Collect(have, r => { waiting = r; done = true; });
         yield return new WaitUntil(() => done);
         bool foundSecond = false;
@@ -321,6 +322,20 @@ public class MarketFlowCheck : MonoBehaviour
         MarketClient.ListOffer(itsYoung, 150, null, 0, r => { youngListed = r; done = true; });
         yield return new WaitUntil(() => done);
         Ok("but its young can, at the same species and the same level", youngListed.Ok, youngListed.Spoken);
+
+        if (youngListed.Ok)
+        {
+            done = false;
+            MarketClient.MyOffers(r => { mine = r; done = true; });
+            yield return new WaitUntil(() => done);
+            foreach (MarketClient.Offer o in mine.Offers)
+                if (o.whisp_uid == itsYoung.uniqueId)
+                {
+                    done = false;
+                    MarketClient.Withdraw(o, r => { withdrawn = r; done = true; });
+                    yield return new WaitUntil(() => done);
+                }
+        }
 
         Debug.Log("=============================");
         Debug.Log("MARKET FLOW passed: " + passed + "   failed: " + failed);
