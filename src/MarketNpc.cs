@@ -583,6 +583,13 @@ public class MarketNpc : MonoBehaviour, IInteractScene
     // offered, and never a starter.
     void ChooseWhispToGive(MarketClient.Offer offer, MarketClient.Offer[] offers, System.Action finished)
     {
+        // The same rule as for listing: one Whisp always stays in the party.
+        if (PlayerParty.Members.Count <= 1)
+        {
+            SapiSpeech.Speak(Taal.Tekst("You have to keep one Whisp with you, so with only one in your party there is nothing you can offer."));
+            ShowOffers(offers, finished);
+            return;
+        }
         List<WhispInstance> able = new List<WhispInstance>();
         // Counts the matching Whisps turned away for being starters. The message uses it to tell
         // "only your starter fits" apart from "none fits".
