@@ -139,7 +139,7 @@ public class SaveReisWalk : MonoBehaviour
             if (!WhispKlopt(w, out string waarom))
             {
                 niet++;
-                Detail("opslag: " + w.speciesName + " " + waarom);
+                Detail("opslag: " + (w == null ? "?" : w.speciesName) + " " + waarom);
             }
         }
         // The count includes null entries. Each entry that fails is listed with its first reason.
