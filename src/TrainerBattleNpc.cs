@@ -239,7 +239,7 @@ public class TrainerBattleNpc : MonoBehaviour
 
             /* On the first meeting a greeting comes first, unless it would only
                say again what the challenge is about to say. */
-            if (isFirst && ZegtIetsAnders(greetingLine, ChallengeLineNow)
+            if (isFirst && (string.IsNullOrEmpty(greetingLine) || ZegtIetsAnders(greetingLine, ChallengeLineNow))
                 && (!string.IsNullOrEmpty(greetingClip) || !string.IsNullOrEmpty(greetingLine))
                 && !SceneDialogue.AanloopOverslaan(greetingClip, greetingLine, ChallengeClipNow, uitdaging))
             {
