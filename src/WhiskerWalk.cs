@@ -646,9 +646,10 @@ public class WhiskerWalk : MonoBehaviour
             foreach (TrainerWhispData entry in who.trainerParty)
             {
                 WhispInstance whisp = WhispInstance.Create(entry.species, entry.level);
-                Detail(whisp == null
-                    ? "!! " + entry.species + " does not exist"
-                    : whisp.speciesName + " level " + whisp.level + ", " + TypeOf(whisp) + ", " + whisp.MaxHp + " health, knows " + Moves(whisp));
+                if (whisp == null)
+                    Say("!! " + entry.species + " does not exist");
+                else
+                    Detail(whisp.speciesName + " level " + whisp.level + ", " + TypeOf(whisp) + ", " + whisp.MaxHp + " health, knows " + Moves(whisp));
             }
             Detail("vials " + who.trainerHealingVials + ", fights smart " + who.trainerFightsSmart);
             Say("");
