@@ -243,7 +243,7 @@ public static class WhispDescriber
             ? Taal.Tekst("{0}, {1} type, {2}", move.name, Taal.Tekst(move.type), Taal.Tekst(move.category.ToLower()))
             : Taal.Tekst("{0} type, {1}", Taal.Tekst(move.type), Taal.Tekst(move.category.ToLower())));
         if (move.power > 0) stuk.Add(Taal.Tekst("power {0}", move.power));
-        stuk.Add(Taal.Tekst("accuracy {0}", move.accuracy));
+        stuk.Add(move.accuracy < 0 ? Taal.Tekst("never misses") : Taal.Tekst("accuracy {0}", move.accuracy));
         stuk.Add(Taal.Tekst("{0} power points", move.pp));
 
         return string.Join(", ", stuk.ToArray()) + ". " + Taal.Tekst(move.description);

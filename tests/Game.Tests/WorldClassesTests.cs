@@ -101,7 +101,9 @@ public class WorldClassesTests : IDisposable
         WhispInstance young = WhispInstance.Create("Kindlepaw", 3);
         WhispInstance older = WhispInstance.Create("Kindlepaw", 9);
         older.moves.RemoveAll(move => move.moveName == "Ember");
-        PlayerParty.RestoreAll(new[] { young, older });
+        WhispInstance hardened = WhispInstance.Create("Humgrub", 18);
+        hardened.moves.RemoveAll(move => move.moveName == "Harden");
+        PlayerParty.RestoreAll(new[] { young, older, hardened });
         Assert.True(loader.LoadRoom("rupon_town"));
         Transform tutor = UnityEngine.Object.FindObjectsOfType<MoveTutorNpc>().Single().transform;
         player.transform.position = tutor.position + new Vector3(0f, 0f, -1.5f);
@@ -115,6 +117,10 @@ public class WorldClassesTests : IDisposable
         Assert.True(TestWorld.Until(() => AccessibleMenu.IsOpen));
         Assert.True(AccessibleMenu.Choose("Kindlepaw, level 3, nothing to put back"));
         Assert.StartsWith("Kindlepaw already knows everything it is old enough to know.", SapiSpeech.LastSpoken);
+        // A move that never misses is told so, not given an accuracy of minus one.
+        Assert.True(AccessibleMenu.Choose("Humgrub, level 18, 2 moves to put back"));
+        Assert.Contains(AccessibleMenu.OpenOptions, option => option.StartsWith("Harden, Normal type, status, never misses, 30 power points."));
+        Assert.True(AccessibleMenu.Choose(Taal.Tekst("Back")));
         Assert.True(AccessibleMenu.Choose("Kindlepaw, level 9, one move to put back"));
         Assert.StartsWith("Ember", AccessibleMenu.OpenOptions[0]);
         AccessibleMenu.Choose(AccessibleMenu.OpenOptions[0]);
