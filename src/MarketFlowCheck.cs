@@ -46,7 +46,7 @@ public class MarketFlowCheck : MonoBehaviour
     {
         if (isTrue) { passed++; Debug.Log("  OK    " + what); return; }
         failed++;
-        Debug.LogError("  FAIL  " + what + (extra.Length > 0 ? "  (" + extra + ")" : ""));
+        Debug.LogError("  FAIL  " + what + (!string.IsNullOrEmpty(extra) ? "  (" + extra + ")" : ""));
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ public class PvpDuoCheck : MonoBehaviour
     static void Ok(string what, bool isTrue, string extra = "")
     {
         if (isTrue) { passed++; Debug.Log("  OK    " + what); }
-        else { failed++; Debug.LogError("  FAIL  " + what + (extra.Length > 0 ? "  (" + extra + ")" : "")); }
+        else { failed++; Debug.LogError("  FAIL  " + what + (!string.IsNullOrEmpty(extra) ? "  (" + extra + ")" : "")); }
     }
 
     static void Say(string line)

@@ -30,7 +30,7 @@ public class ShopWalk : MonoBehaviour
     void Meld(string wat, bool waar, string extra = "")
     {
         if (waar) { goed++; Debug.Log("   OK    " + wat); }
-        else { fout++; Debug.LogError("   FOUT  " + wat + (extra.Length > 0 ? "  (" + extra + ")" : "")); }
+        else { fout++; Debug.LogError("   FOUT  " + wat + (!string.IsNullOrEmpty(extra) ? "  (" + extra + ")" : "")); }
     }
 
     void Hoofdstuk(string titel)
