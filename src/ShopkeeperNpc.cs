@@ -48,7 +48,7 @@ public class ShopkeeperNpc : MonoBehaviour
             ? Taal.Tekst("{0} welcomes you to the stall and asks what you need.", traderName) : introSub;
 
         // Proposed only the first time.
-        if (!again && ZegtIetsAnders(greetingLine, introSub))
+        if (!again && (string.IsNullOrEmpty(greetingLine) || ZegtIetsAnders(greetingLine, introSub)))
         {
             if (!string.IsNullOrEmpty(greetingClip) || !string.IsNullOrEmpty(greetingLine))
                 if (!SceneDialogue.AanloopOverslaan(greetingClip, greetingLine, introPhrase, counter))
