@@ -24,12 +24,12 @@ public static class AreaDifficulty
     {
         if (data == null || data.whisps == null || data.whisps.Length == 0) return 0f;
         int sum = 0, count = 0;
-        foreach (WhispData whisps in data.whisps)
+        foreach (WhispData whisp in data.whisps)
         {
             // Null entries and levels of zero or below are left out of both the sum and the count:
             // levels 12, 0 and 18 average 15.
-            if (whisps == null || whisps.wildLevel <= 0) continue;
-            sum += whisps.wildLevel;
+            if (whisp == null || whisp.wildLevel <= 0) continue;
+            sum += whisp.wildLevel;
             count++;
         }
         return count > 0 ? (float)sum / count : 0f;
@@ -41,9 +41,9 @@ public static class AreaDifficulty
     {
         // This guards the division below. Levels 10, 11 and 13 average about 11.3.
         if (PlayerParty.IsEmpty) return 0f;
-        int level = 0;
-        foreach (WhispInstance whisps in PlayerParty.Members) level += whisps.level;
-        return (float)level / PlayerParty.Members.Count;
+        int totalLevel = 0;
+        foreach (WhispInstance whisp in PlayerParty.Members) totalLevel += whisp.level;
+        return (float)totalLevel / PlayerParty.Members.Count;
     }
 
     /// <summary>Compare an area's level with the party's level. A gap of

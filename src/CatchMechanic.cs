@@ -55,14 +55,14 @@ public static class CatchMechanic
         float basic = 0.15f + ease * 0.7f;
         // This is subtracted from the result, not added: level 50 takes off 0.1 and level 100
         // takes off 0.2.
-        float depthBonus = Mathf.Clamp01(target.level / 100f) * 0.2f;
+        float levelPenalty = Mathf.Clamp01(target.level / 100f) * 0.2f;
 
         // Example with a basic Vessel, an ordinary species, no status and level 50: at full health
         // 0.15 - 0.1 = 0.05, and with no health left 0.85 - 0.1 = 0.75.
-        float rolled = basic * vesselStrength * SpeciesRate(target) * StatusBonus(target) - depthBonus;
+        float rawChance = basic * vesselStrength * SpeciesRate(target) * StatusBonus(target) - levelPenalty;
         // Every throw short of the master Vessel stays between 2% and 95%, so no ordinary throw is
         // certain or hopeless.
-        return Mathf.Clamp(rolled, 0.02f, 0.95f);
+        return Mathf.Clamp(rawChance, 0.02f, 0.95f);
     }
 
     /// <summary>Rolls the dice.</summary>

@@ -134,11 +134,11 @@ public class ChampionshipMatch : MonoBehaviour
             bool tochNaarBinnen = false;
 
             string gezegd = Taal.Tekst("Your team has taken a beating. There is a bed against the left wall of this room, and there is no hurry. Go in like this?");
-            var beurten = new List<string>();
-            beurten.Add(Taal.Tekst("Rest first"));
-            beurten.Add(Taal.Tekst("Go in anyway"));
+            var keuzes = new List<string>();
+            keuzes.Add(Taal.Tekst("Rest first"));
+            keuzes.Add(Taal.Tekst("Go in anyway"));
             // Cancelling counts as "Rest first"; only index 1 means going in.
-            AccessibleMenu.Open(gezegd, beurten,
+            AccessibleMenu.Open(gezegd, keuzes,
                 index => { tochNaarBinnen = (index == 1); antwoord = true; },
                 () => { tochNaarBinnen = false; antwoord = true; }, 1, 0, true);
             while (!antwoord) yield return null;
@@ -366,9 +366,9 @@ public class ChampionshipMatch : MonoBehaviour
         // too.
         if (menigte == null)
         {
-            GameObject moter = new GameObject("Menigte");
-            moter.transform.SetParent(transform, false);
-            menigte = moter.AddComponent<AudioSource>();
+            GameObject menigteObject = new GameObject("Menigte");
+            menigteObject.transform.SetParent(transform, false);
+            menigte = menigteObject.AddComponent<AudioSource>();
             menigte.playOnAwake = false;
             // Het is de zaal, niet een plek.
             menigte.spatialBlend = 0f;

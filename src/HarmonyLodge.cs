@@ -83,12 +83,11 @@ public static class HarmonyLodge
         machineRooms.AddRange(PickSome(UpperRooms, 2));
         foreach (string room in machineRooms) GameFlags.Set(MachineFlag(room));
 
-        // Despite the name, this holds all nine fighter rooms, ground and upper alike.
-        List<string> upperNames = new List<string>(RoomFighters.Keys);
+        List<string> fighterRooms = new List<string>(RoomFighters.Keys);
         // Dictionary key order is not fixed, so the keys are sorted first and the drawn index
         // always means the same room.
-        upperNames.Sort();
-        string holder = upperNames[Random.Range(0, upperNames.Count)];
+        fighterRooms.Sort();
+        string holder = fighterRooms[Random.Range(0, fighterRooms.Count)];
         GameFlags.Set(KeycardHolderPrefix + holder);
 
         // Guards wait in some of the cells.

@@ -121,10 +121,10 @@ public class Heliwatch : MonoBehaviour
 
         // Refuses only when the current room is marked indoors. A missing loader or room lets the
         // flight go ahead.
-        var outdoors = LevelLoader.Instance != null
+        var indoors = LevelLoader.Instance != null
             && LevelLoader.Instance.CurrentRoom != null
             && LevelLoader.Instance.CurrentRoom.indoors;
-        if (outdoors)
+        if (indoors)
         {
             SapiSpeech.Speak(Taal.Tekst("There is a roof over your head. The Heliwatch needs open sky -- step outside first."));
             return;

@@ -72,16 +72,16 @@ public static class InventoryMenu
                 return;
             }
 
-            ItemData pickado = stacks[index].item;
-            if (!QuickItems.CanBeQuick(pickado))
+            ItemData picked = stacks[index].item;
+            if (!QuickItems.CanBeQuick(picked))
             {
                 // The cursor is kept on the refused item, so the player does not lose their place.
                 OpenCategory(category, onClose,
                     Taal.Tekst("{0} cannot be set as a quick item. Only things you use on a Whisp can.",
-                        Taal.Tekst(pickado.name)), index);
+                        Taal.Tekst(picked.name)), index);
                 return;
             }
-            OpenQuickKeys(pickado, category, onClose);
+            OpenQuickKeys(picked, category, onClose);
         });
     }
 
@@ -114,10 +114,10 @@ public static class InventoryMenu
         // Only a use of the item on a WHISP has anything to be used on.
         // An evolution stone changes one, which is a use on one all the
         // same -- so it still has somewhere to go.
-        bool soortUse = !string.IsNullOrEmpty(spokenEffect) || ItemUse.IsEvolutionItem(item);
+        bool usableOnWhisp = !string.IsNullOrEmpty(spokenEffect) || ItemUse.IsEvolutionItem(item);
         // With nothing to use it on, whether because it has no effect or the party is empty, the
         // category reopens with the item read out.
-        if (!soortUse || PlayerParty.IsEmpty)
+        if (!usableOnWhisp || PlayerParty.IsEmpty)
         {
             OpenCategory(category, onClose, what);
             return;

@@ -53,12 +53,12 @@ public class LevelLoader : MonoBehaviour
     /// The PropData each live prop was built from, keyed by display name. RefreshFlaggedProps
     /// compares against it by reference.
     /// </summary>
-    readonly Dictionary<string, PropData> propStaatUit = new Dictionary<string, PropData>();
+    readonly Dictionary<string, PropData> propBuiltFrom = new Dictionary<string, PropData>();
     /// <summary>
     /// The NpcData each live NPC was built from, keyed by name. RefreshFlaggedNpcs compares against
     /// it by reference.
     /// </summary>
-    readonly Dictionary<string, NpcData> npcStaatUit = new Dictionary<string, NpcData>();
+    readonly Dictionary<string, NpcData> npcBuiltFrom = new Dictionary<string, NpcData>();
 
     // The live NPCs, props and Whisps of the current room; clearing a room empties them wholesale.
     readonly List<Transform> currentNpcs = new List<Transform>();
@@ -315,7 +315,7 @@ public class LevelLoader : MonoBehaviour
         rp.interactionType = propData.interactionType;
         rp.spokenText = propData.spokenText;
         rp.items = propData.items;
-        // The display name is also the prop's key in namedTargets and propStaatUit. Falling back
+        // The display name is also the prop's key in namedTargets and propBuiltFrom. Falling back
         // to type means two unnamed props of one type share a key.
         rp.displayName = !string.IsNullOrEmpty(propData.name) ? propData.name : propData.type;
         rp.creditValue = propData.creditValue;
@@ -351,7 +351,7 @@ public class LevelLoader : MonoBehaviour
         // With a shared display name, only the last prop built is reachable by name. Both stay in
         // currentProps.
         namedTargets[rp.displayName] = propGO.transform;
-        propStaatUit[rp.displayName] = propData;
+        propBuiltFrom[rp.displayName] = propData;
     }
 
     // An NPC appears only while its phase flag (requiresFlag) is set and its hiding flag (hiddenIfFlag)
@@ -382,8 +382,8 @@ public class LevelLoader : MonoBehaviour
         // the next room.
         companionObject = null;
         namedTargets.Clear();
-        propStaatUit.Clear();
-        npcStaatUit.Clear();
+        propBuiltFrom.Clear();
+        npcBuiltFrom.Clear();
         currentNpcs.Clear();
         currentProps.Clear();
         currentWhisps.Clear();
@@ -543,31 +543,30 @@ public class LevelLoader : MonoBehaviour
             Transform existing;
             namedTargets.TryGetValue(label, out existing);
             PropData was;
-            propStaatUit.TryGetValue(label, out was);
+            propBuiltFrom.TryGetValue(label, out was);
             PropData now;
             standNow.TryGetValue(label, out now);
 
-            // Despite its name, gone is true when the prop is currently built under this label.
-            bool gone = existing != null;
+            bool built = existing != null;
             // Unchanged means: currently built, and the standing entry is the same PropData
             // reference it was built from. The comparison is by reference, not by content.
-            if (gone && now != null && now == was) continue; // unchanged
+            if (built && now != null && now == was) continue; // unchanged
             // Not built and not meant to stand: nothing to do.
-            if (!gone && now == null) continue;
+            if (!built && now == null) continue;
 
             // A changed entry is torn down before being rebuilt. A prop whose flags moved from one
             // declaration to another under the same label is replaced, not duplicated.
-            if (gone)
+            if (built)
             {
                 currentProps.Remove(existing);
                 spawnedObjects.Remove(existing.gameObject);
                 namedTargets.Remove(label);
-                propStaatUit.Remove(label);
+                propBuiltFrom.Remove(label);
                 Destroy(existing.gameObject);
                 Debug.Log("Prop went away: " + label);
             }
             // BuildProp re-tests ShouldStand, which was already true here, and re-registers the
-            // label in namedTargets and propStaatUit.
+            // label in namedTargets and propBuiltFrom.
             if (now != null)
             {
                 BuildProp(now);
@@ -598,21 +597,20 @@ public class LevelLoader : MonoBehaviour
             Transform existing;
             namedTargets.TryGetValue(name, out existing);
             NpcData was;
-            npcStaatUit.TryGetValue(name, out was);
+            npcBuiltFrom.TryGetValue(name, out was);
             NpcData now;
             standNow.TryGetValue(name, out now);
 
-            // Despite its name, gone is true when the NPC is currently built under this name.
-            bool gone = existing != null;
-            if (gone && now != null && now == was) continue; // unchanged
-            if (!gone && now == null) continue;
+            bool built = existing != null;
+            if (built && now != null && now == was) continue; // unchanged
+            if (!built && now == null) continue;
 
-            if (gone)
+            if (built)
             {
                 currentNpcs.Remove(existing);
                 spawnedObjects.Remove(existing.gameObject);
                 namedTargets.Remove(name);
-                npcStaatUit.Remove(name);
+                npcBuiltFrom.Remove(name);
                 Destroy(existing.gameObject);
                 Debug.Log("NPC went away: " + name);
             }
@@ -779,7 +777,7 @@ public class LevelLoader : MonoBehaviour
         currentNpcs.Add(npcGO.transform);
         // NPCs are addressed by name alone. A second NPC with the same name takes over the key.
         namedTargets[npcData.name] = npcGO.transform;
-        npcStaatUit[npcData.name] = npcData;
+        npcBuiltFrom[npcData.name] = npcData;
         return npcGO.transform;
     }
 
@@ -1080,13 +1078,13 @@ public class LevelLoader : MonoBehaviour
             }
             case "harmony_lodge":
             {
-                GameObject loop = new GameObject("HarmonyLodge");
-                HarmonyLodgeScene lodgeScene = loop.AddComponent<HarmonyLodgeScene>();
+                GameObject lodgeGO = new GameObject("HarmonyLodge");
+                HarmonyLodgeScene lodgeScene = lodgeGO.AddComponent<HarmonyLodgeScene>();
                 lodgeScene.player = player;
                 Transform stair = ResolveNamedTarget("The Spiral Stair");
                 lodgeScene.stairFoot = stair != null ? stair.position : player.position;
-                loop.transform.position = lodgeScene.stairFoot;
-                spawnedObjects.Add(loop);
+                lodgeGO.transform.position = lodgeScene.stairFoot;
+                spawnedObjects.Add(lodgeGO);
                 break;
             }
             case "lab_finale":
@@ -1391,7 +1389,7 @@ public class LevelLoader : MonoBehaviour
         if (data.id == stage.room) return false;
 
         StoryObjectiveData objective = GetCurrentStoryObjective();
-        DoorData objectiveDoor = objective != null ? VangnetDeur(data, objective) : null;
+        DoorData objectiveDoor = objective != null ? ObjectiveDoor(data, objective) : null;
         // An objective that applies here but does not target one of this room's doors hands over
         // to the room's own voice. So do objectives with exclude flags, because the door lookup
         // returns null for them. With no applying objective at all, the compass carries on.
@@ -1434,7 +1432,7 @@ public class LevelLoader : MonoBehaviour
 
     // The door the current objective targets, or null when there is no objective, when it excludes
     // flags, or when its target is no door of this room.
-    static DoorData VangnetDeur(RoomData data, StoryObjectiveData objective)
+    static DoorData ObjectiveDoor(RoomData data, StoryObjectiveData objective)
     {
         if (objective == null) return null;
         // Objectives with any exclude flag never count as a door destination.
@@ -1536,9 +1534,9 @@ public class LevelLoader : MonoBehaviour
                 walk.cavernGate = ResolveEncounterPoint(data, "Cavern Mouth", npcData.position.ToVector3());
                 break;
             case "lodge_rival":
-                LodgeRival columns = npcObj.AddComponent<LodgeRival>();
-                columns.player = player;
-                columns.footstepClips = footsteps;
+                LodgeRival rival = npcObj.AddComponent<LodgeRival>();
+                rival.player = player;
+                rival.footstepClips = footsteps;
                 break;
             case "harmony_gate":
                 npcObj.AddComponent<HarmonyGateEncounter>().player = player;

@@ -362,7 +362,7 @@ public static class MarketClient
         if (done == null) return;
         if (!Ready(out MarketClient.Result why)) { done(why); return; }
 
-        string ledger = License.Key;
+        string key = License.Key;
         if (!CatchLedger.VerifyChain(out string break_))
         {
             // The marketplace would refuse this anyway; checking here avoids a
@@ -377,12 +377,12 @@ public static class MarketClient
         // with save S signs "sync|KEY||S".
         string newest = proofs.Count == 0 ? "" : proofs[proofs.Count - 1].Hash();
 
-        var request = New("sync", ledger);
+        var request = New("sync", key);
         // Copied into a new array, so the request holds the ledger as it stood at sending.
         request.proofs = new System.Collections.Generic.List<CatchProof>(proofs).ToArray();
         request.save_id = SaveIdentity.Current;
         request.signature = InstallationKey.Sign(
-            "sync|" + ledger + "|" + newest + "|" + request.save_id);
+            "sync|" + key + "|" + newest + "|" + request.save_id);
 
         Post(request, parsed => {
             if (!parsed.valid) {

@@ -179,15 +179,15 @@ public class MarketNpc : MonoBehaviour, IInteractScene
     /// </summary>
     IEnumerator WaitOrStop(float seconds, System.Action<bool> stopped)
     {
-        float rest = 0f;
-        while (rest < seconds)
+        float waited = 0f;
+        while (waited < seconds)
         {
             if (WantsToStop())
             {
                 stopped(true);
                 yield break;
             }
-            rest += Time.deltaTime;
+            waited += Time.deltaTime;
             yield return null;
         }
         stopped(false);
@@ -593,7 +593,7 @@ public class MarketNpc : MonoBehaviour, IInteractScene
         List<WhispInstance> able = new List<WhispInstance>();
         // Counts the matching Whisps turned away for being starters. The message uses it to tell
         // "only your starter fits" apart from "none fits".
-        int registered = 0;
+        int starters = 0;
         foreach (WhispInstance whisp in PlayerParty.Members)
         {
             // Species must match by exact name. A Whisp at exactly wants_min_level qualifies.
@@ -602,14 +602,14 @@ public class MarketNpc : MonoBehaviour, IInteractScene
             if (CatchLedger.IsStarter(whisp.uniqueId))
             {
                 // The starter is never traded away.
-                registered++;
+                starters++;
                 continue;
             }
             able.Add(whisp);
         }
         if (able.Count == 0)
         {
-            SapiSpeech.Speak(registered > 0
+            SapiSpeech.Speak(starters > 0
                 ? Taal.Tekst("They want a {0} of level {1} or higher, and the only one you have is the Whisp you were given at the start. That one stays with you.", offer.wants_species, offer.wants_min_level)
                 : Taal.Tekst("They want a {0} of level {1} or higher, and there is none in your party.", offer.wants_species, offer.wants_min_level));
             ShowOffers(offers, finished);
@@ -661,18 +661,18 @@ public class MarketNpc : MonoBehaviour, IInteractScene
 
         // Starters stay with the player and are left off the list.
         List<WhispInstance> party = new List<WhispInstance>();
-        int registered = 0;
+        int starters = 0;
         foreach (WhispInstance whisp in PlayerParty.Members)
         {
             if (CatchLedger.IsStarter(whisp.uniqueId))
             {
-                registered++;
+                starters++;
                 continue;
             }
             party.Add(whisp);
         }
-        if (registered > 0)
-            SapiSpeech.Speak(registered == 1
+        if (starters > 0)
+            SapiSpeech.Speak(starters == 1
                 ? Taal.Tekst("The Whisp you were given at the start is not on this list. That one stays with you.")
                 : Taal.Tekst("The Whisps you were given at the start are not on this list. Those stay with you."));
 

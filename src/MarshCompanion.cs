@@ -70,8 +70,8 @@ public static class MarshCompanion
         go.transform.localScale = new Vector3(0.6f, 0.6f, 0.6f);
         // He appears 2 units behind the player, at the player's height. Without a player he
         // appears at x and z of zero, 1 unit up.
-        Vector3 ahead = player != null ? player.position - player.forward * 2f : Vector3.zero;
-        go.transform.position = new Vector3(ahead.x, player != null ? player.position.y : 1f, ahead.z);
+        Vector3 behind = player != null ? player.position - player.forward * 2f : Vector3.zero;
+        go.transform.position = new Vector3(behind.x, player != null ? player.position.y : 1f, behind.z);
         // The collider is switched off so the follower cannot block or push the player along the
         // way.
         var col = go.GetComponent<Collider>(); if (col != null) col.enabled = false;

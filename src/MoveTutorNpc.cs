@@ -96,20 +96,20 @@ public class MoveTutorNpc : MonoBehaviour, IInteractScene
     /// </summary>
     static List<string> Forgotten(WhispInstance whisp)
     {
-        var out_ = new List<string>();
+        var forgotten = new List<string>();
         void Consider(string moveName)
         {
             // A move listed twice, or found in both startingMoves and learnset, is offered once,
             // at its first position.
-            if (string.IsNullOrEmpty(moveName) || out_.Contains(moveName)) return;
+            if (string.IsNullOrEmpty(moveName) || forgotten.Contains(moveName)) return;
             if (whisp.KnowsMove(moveName)) return;
             // A name no move record has: nothing to offer.
             if (WhispDatabase.GetMove(moveName) == null) return;
-            out_.Add(moveName);
+            forgotten.Add(moveName);
         }
 
         var species = whisp != null ? whisp.Species : null;
-        if (species == null) return out_;
+        if (species == null) return forgotten;
 
         if (species.startingMoves != null)
             foreach (var moveName in species.startingMoves) Consider(moveName);
@@ -125,7 +125,7 @@ public class MoveTutorNpc : MonoBehaviour, IInteractScene
                 if (taught.level <= whisp.level) Consider(taught.move);
         }
 
-        return out_;
+        return forgotten;
     }
 
     void ChooseMove(WhispInstance whisp)

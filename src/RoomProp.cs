@@ -314,10 +314,10 @@ public class RoomProp : MonoBehaviour, IInteractable
         // Without a loader or a player transform, nothing is remembered and nothing is said. Only
         // the yaw of the player's rotation is stored.
         if (LevelLoader.Instance == null || LevelLoader.Instance.player == null) return;
-        Transform mail = LevelLoader.Instance.player;
+        Transform player = LevelLoader.Instance.player;
         RestPoint.Remember(LevelLoader.Instance.CurrentRoomId,
             LevelLoader.Instance.CurrentRoomDisplayName,
-            mail.position, mail.eulerAngles.y);
+            player.position, player.eulerAngles.y);
     }
 
     private void OpenPcMenu()
@@ -687,14 +687,14 @@ public class RoomProp : MonoBehaviour, IInteractable
     // because a choice that cannot work is not much of a choice.
     private static List<ItemData> WegTeZetten()
     {
-        List<ItemData> stored = new List<ItemData>();
+        List<ItemData> storable = new List<ItemData>();
         foreach (ItemData item in PlayerInventory.Items)
         {
             // The category name must match what ItemListing.CategoryOf returns exactly.
             if (item != null && ItemListing.CategoryOf(item) != "Key Items")
-                stored.Add(item);
+                storable.Add(item);
         }
-        return stored;
+        return storable;
     }
 
     private void OpenDepositItemMenu(string spokenBefore)

@@ -260,10 +260,10 @@ public class RouteTutorialTrainer : MonoBehaviour
         // The battle gets a fresh instance at a level of at least 1, so a wildLevel of 0 or below
         // becomes level 1.
         WhispInstance wild     = WhispInstance.Create(target.whispName, Mathf.Max(1, target.wildLevel));
-        WhispInstance therapod = WhispInstance.Create(DemoWhispSpecies, DemoWhispLevel);
+        WhispInstance trainerWhisp = WhispInstance.Create(DemoWhispSpecies, DemoWhispLevel);
         // Checked before the world's Whisp is hidden. If either cannot be created, that Whisp
         // stays in the world and the lesson goes on to its goodbye.
-        if (wild == null || therapod == null) yield break;
+        if (wild == null || trainerWhisp == null) yield break;
 
         // Hidden rather than destroyed; FindNearestWildWhisp() skips inactive objects, so it
         // cannot be chosen again.
@@ -273,9 +273,9 @@ public class RouteTutorialTrainer : MonoBehaviour
         // The battle asks for lines by clip name; only the Vessel line names a button, so only
         // that one is turned into a control-scheme variant.
         BattleScreen.BeginDemonstration(
-            new System.Collections.Generic.List<WhispInstance> { therapod },
+            new System.Collections.Generic.List<WhispInstance> { trainerWhisp },
             new System.Collections.Generic.List<WhispInstance> { wild },
-            Taal.Tekst("The trainer sends out his {0} against a wild {1}!", therapod.DisplayName, wild.DisplayName),
+            Taal.Tekst("The trainer sends out his {0} against a wild {1}!", trainerWhisp.DisplayName, wild.DisplayName),
             () => finished = true,
             clip => Zeg(clip == "route_lesson_vessel" ? Variant(clip) : clip));
 

@@ -41,21 +41,21 @@ public class ShopkeeperNpc : MonoBehaviour
         // The later-visit intro is used only if one of its two fields is filled in. Otherwise the
         // first intro plays again.
         bool useAgain = again && (!string.IsNullOrEmpty(introAgainClip) || !string.IsNullOrEmpty(introAgainLine));
-        string introPhrase = useAgain ? introAgainClip : introClip;
+        string introClipName = useAgain ? introAgainClip : introClip;
         string introSub = useAgain ? introAgainLine : introLine;
         // With no intro line the trader gets a generic welcome built from traderName.
-        string counter = string.IsNullOrEmpty(introSub)
+        string introText = string.IsNullOrEmpty(introSub)
             ? Taal.Tekst("{0} welcomes you to the stall and asks what you need.", traderName) : introSub;
 
         // Proposed only the first time.
         if (!again && (string.IsNullOrEmpty(greetingLine) || ZegtIetsAnders(greetingLine, introSub)))
         {
             if (!string.IsNullOrEmpty(greetingClip) || !string.IsNullOrEmpty(greetingLine))
-                if (!SceneDialogue.AanloopOverslaan(greetingClip, greetingLine, introPhrase, counter))
+                if (!SceneDialogue.AanloopOverslaan(greetingClip, greetingLine, introClipName, introText))
                     yield return PlayClip(greetingClip, greetingLine);
         }
 
-        yield return PlayClip(introPhrase, counter);
+        yield return PlayClip(introClipName, introText);
         // Set after the intro, before the menu. Leaving during the menu still counts as a visit.
         GameFlags.Set(BezochtVlag);
         bool finished = false;

@@ -259,17 +259,17 @@ public static class WhispDescriber
         if (!string.IsNullOrEmpty(definition.targetStat) && definition.targetStatStages != 0)
         {
             bool positive = definition.targetStatStages > 0;
-            bool onConsumer = definition.targetsSelf;
+            bool onSelf = definition.targetsSelf;
             // Two or more stages, in either direction, say "sharply". For example, -2 gives
             // "lowers their defense sharply".
             bool steep = Mathf.Abs(definition.targetStatStages) > 1;
             string stat = SpokenStat(definition.targetStat);
 
-            if (positive && onConsumer)
+            if (positive && onSelf)
                 parts.Add(Taal.Tekst(steep ? "raises its own {0} sharply" : "raises its own {0}", stat));
             else if (positive)
                 parts.Add(Taal.Tekst(steep ? "raises their {0} sharply" : "raises their {0}", stat));
-            else if (onConsumer)
+            else if (onSelf)
                 parts.Add(Taal.Tekst(steep ? "lowers its own {0} sharply" : "lowers its own {0}", stat));
             else
                 parts.Add(Taal.Tekst(steep ? "lowers their {0} sharply" : "lowers their {0}", stat));

@@ -438,9 +438,9 @@ public class BattleScreen : MonoBehaviour
         BattleEngine.PvpChoice theirs = BattleEngine.PvpChoice.Read(theirChoice);
         // PlayPvpTurn always takes the host's choice first. The guest swaps the order so both ends
         // feed the engine the same arguments and, with the shared seed, get the same turn.
-        List<BattleLine> result2 = pvp.youAreTheHost
+        List<BattleLine> lines = pvp.youAreTheHost
             ? engine.PlayPvpTurn(mine, theirs) : engine.PlayPvpTurn(theirs, mine);
-        yield return SayAll(result2);
+        yield return SayAll(lines);
     }
 
     static string OtherWalkedOff {
