@@ -66,9 +66,9 @@ public class BlackoutWalk : MonoBehaviour
             return "geen Whisps";
         }
         List<string> delen = new List<string>();
-        foreach (WhispInstance hp in PlayerParty.Members)
+        foreach (WhispInstance whisp in PlayerParty.Members)
         {
-            delen.Add(hp.DisplayName + " " + hp.currentHp + "/" + hp.MaxHp);
+            delen.Add(whisp.DisplayName + " " + whisp.currentHp + "/" + whisp.MaxHp);
         }
         return string.Join(", ", delen.ToArray());
     }
@@ -184,10 +184,10 @@ public class BlackoutWalk : MonoBehaviour
 
         // After the earlier losses the party holds one Whisp, so this sets that one to level 8 at
         // full health before the Marrowdeep is judged.
-        foreach (WhispInstance hp in PlayerParty.Members)
+        foreach (WhispInstance whisp in PlayerParty.Members)
         {
-            hp.level = 8;
-            hp.RestoreFully();
+            whisp.level = 8;
+            whisp.RestoreFully();
         }
         Say("ploeg teruggezet op gemiddeld level " + AreaDifficulty.PartyLevel().ToString("0.0"));
         AreaDifficulty.Forget();
@@ -223,11 +223,11 @@ public class BlackoutWalk : MonoBehaviour
         // Een melding die je niet hoort, bestaat niet. De opname moet er
         // dus zijn, en de speler moet gewoon kunnen doorlopen terwijl hij
         // spreekt.
-        AudioClip tekst = Resources.Load<AudioClip>("Dialogue/warn_area_danger");
-        Say("opname             : " + (tekst == null ? "ONTBREEKT" : tekst.length.ToString("0.0") + " seconden"));
+        AudioClip opname = Resources.Load<AudioClip>("Dialogue/warn_area_danger");
+        Say("opname             : " + (opname == null ? "ONTBREEKT" : opname.length.ToString("0.0") + " seconden"));
         // A clip of one second or less counts as missing.
         Meld("en er is een opname van de professor om het te zeggen",
-            tekst != null && tekst.length > 1f);
+            opname != null && opname.length > 1f);
         Meld("de speler kan gewoon doorlopen terwijl het gezegd wordt",
             !GameplayInput.Blocked);
 
@@ -337,9 +337,9 @@ public class BlackoutWalk : MonoBehaviour
     static bool AllesHeel()
     {
         // Also true for an empty party, since then nothing is below full health.
-        foreach (WhispInstance hp in PlayerParty.Members)
+        foreach (WhispInstance whisp in PlayerParty.Members)
         {
-            if (hp.currentHp < hp.MaxHp)
+            if (whisp.currentHp < whisp.MaxHp)
             {
                 return false;
             }

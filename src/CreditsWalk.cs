@@ -96,8 +96,8 @@ public class CreditsWalk : RoomWalker
 
         yield return WachtTot(() => !GameplayInput.CutscenePlaying && !GameplayInput.GuidePlaying, 120f);
 
-        var doelen = LevelLoader.Instance.ResolveNamedTarget(Tegenstander);
-        var npc = doelen != null ? doelen.GetComponent<TrainerBattleNpc>() : null;
+        var doel = LevelLoader.Instance.ResolveNamedTarget(Tegenstander);
+        var npc = doel != null ? doel.GetComponent<TrainerBattleNpc>() : null;
         Meld(Tegenstander + " staat in de hal en is een trainer", npc != null, "");
         if (npc == null) { yield return Klaar(); yield break; }
         // Read once, before any battle. Every round is compared against this value.

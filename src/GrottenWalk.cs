@@ -106,9 +106,9 @@ public class GrottenWalk : MonoBehaviour
             WhispInstance.Create("Brawlfin", 45),
             WhispInstance.Create("Hollowbough", 45)
         });
-        foreach (string stamboom in new[] { "Gem Stamp", "Twig Stamp", "Pearl Stamp" })
+        foreach (string stempel in new[] { "Gem Stamp", "Twig Stamp", "Pearl Stamp" })
         {
-            PlayerWallet.AwardStamp(stamboom);
+            PlayerWallet.AwardStamp(stempel);
         }
 
         yield return Doorloop();
@@ -359,19 +359,19 @@ public class GrottenWalk : MonoBehaviour
 
     private IEnumerator HaalHetBriefje(int sectie, Action<string> drager = null)
     {
-        int nogRustend = 0;
+        int bereid = 0;
         // Counts trainers who are present and ready. Absent ones count as not ready, so zero means
         // nobody here can be fought.
-        foreach (string stamhouder in Trainers[sectie])
+        foreach (string trainer in Trainers[sectie])
         {
-            Transform kandidaat = Persoon(stamhouder);
+            Transform kandidaat = Persoon(trainer);
             TrainerBattleNpc bekend = kandidaat != null ? kandidaat.GetComponent<TrainerBattleNpc>() : null;
             if (bekend != null && bekend.IsReady)
             {
-                nogRustend++;
+                bereid++;
             }
         }
-        if (nogRustend == 0)
+        if (bereid == 0)
         {
             // The no-fight case is logged as a pass, and the caller gets a null carrier.
             Meld("sectie " + sectie + ": alle drie rusten nog, dus hier is een kwartier wachten de prijs", true);
@@ -400,18 +400,18 @@ public class GrottenWalk : MonoBehaviour
             PlayerInventory.Has(CavernRun.NoteName(sectie)),
             "geen briefje na drie gevechten");
 
-        string naam2 = null;
+        string label = null;
         // If several stacks match, the last label wins.
         foreach (ItemListing.Stack stuk in ItemListing.InCategory("Key Items"))
         {
             if (stuk.item != null && stuk.item.name == CavernRun.NoteName(sectie))
             {
-                naam2 = ItemListing.Label(stuk);
+                label = ItemListing.Label(stuk);
             }
         }
         bool nl = Taal.Nu == Taal.Keuze.Nederlands;
-        Meld("  en in de tas heet het " + (naam2 ?? "(niet gevonden)"),
-             naam2 != null && (nl ? naam2.StartsWith("Papiersnipper") : naam2.StartsWith("Paper Scrap")));
+        Meld("  en in de tas heet het " + (label ?? "(niet gevonden)"),
+             label != null && (nl ? label.StartsWith("Papiersnipper") : label.StartsWith("Paper Scrap")));
 
         drager?.Invoke(gever);
     }

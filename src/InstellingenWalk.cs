@@ -136,9 +136,9 @@ public class InstellingenWalk : MonoBehaviour
                 // The list changed since it was first read, so find the
                 // line again by how it begins, or say it is not there.
                 string begin = regelIndeling.Split(',')[0];
-                int kale = nu.FindIndex(o => o.StartsWith(begin));
-                if (kale < 0) { Meld("regel '" + begin + "' staat nog in de lijst", false); continue; }
-                regelIndeling = nu[kale];
+                int gevonden = nu.FindIndex(o => o.StartsWith(begin));
+                if (gevonden < 0) { Meld("regel '" + begin + "' staat nog in de lijst", false); continue; }
+                regelIndeling = nu[gevonden];
             }
 
             AccessibleMenu.Choose(regelIndeling);

@@ -31,7 +31,7 @@ public class MarketFlowCheck : MonoBehaviour
     }
 
     // Restores the catch ledger file to what it was before the run.
-    private void PutTheFolderBack()
+    private void PutTheLedgerBack()
     {
         // Writes back the exact text that was read, or removes the file if none existed before.
         if (keptLedger != null) System.IO.File.WriteAllText(LedgerPath, keptLedger);
@@ -76,7 +76,7 @@ public class MarketFlowCheck : MonoBehaviour
 
         Ok("the marketplace took us on", register.Ok, register.Spoken);
         Ok("and there are credits on the account", register.Balance > 0, register.Balance.ToString());
-        if (!register.Ok) { PutTheFolderBack(); Application.Quit(1); yield break; }
+        if (!register.Ok) { PutTheLedgerBack(); Application.Quit(1); yield break; }
 
         // ----- sync -----
         Debug.Log("2  Handing over the catch chain");
@@ -138,13 +138,13 @@ public class MarketFlowCheck : MonoBehaviour
         // ----- withdraw -----
         Debug.Log("6  Taking it back");
         // Only the id and species are filled in. Those are the fields this withdrawal is given.
-        MarketClient.Offer find = new MarketClient.Offer();
-        find.id = offerId;
-        find.species = offering.speciesName;
+        MarketClient.Offer toWithdraw = new MarketClient.Offer();
+        toWithdraw.id = offerId;
+        toWithdraw.species = offering.speciesName;
 
         MarketClient.Result withdrawn = default;
         done = false;
-        MarketClient.Withdraw(find, r => { withdrawn = r; done = true; });
+        MarketClient.Withdraw(toWithdraw, r => { withdrawn = r; done = true; });
         yield return new WaitUntil(() => done);
 
         Ok("it is back off the market", withdrawn.Ok, withdrawn.Spoken);
@@ -280,12 +280,12 @@ public class MarketFlowCheck : MonoBehaviour
 
         // And the first game gets it back on its own, which is how any game collects its own.
         SaveIdentity.SetForTesting(saveOne);
-        List<string> haveNot = new List<string>();
+        List<string> haveWithoutSecond = new List<string>();
         foreach (WhispInstance w in PlayerParty.Members)
-            if (w.uniqueId != secondUid) haveNot.Add(w.uniqueId);
+            if (w.uniqueId != secondUid) haveWithoutSecond.Add(w.uniqueId);
 
         done = false;
-        MarketClient.Collect(haveNot, r => { waiting = r; done = true; });
+        MarketClient.Collect(haveWithoutSecond, r => { waiting = r; done = true; });
         yield return new WaitUntil(() => done);
 
         bool backHere = false;
@@ -340,7 +340,7 @@ public class MarketFlowCheck : MonoBehaviour
         Debug.Log("=============================");
         Debug.Log("MARKET FLOW passed: " + passed + "   failed: " + failed);
 
-        PutTheFolderBack();
+        PutTheLedgerBack();
         // The exit code is 0 only when no check failed, which lets a batch run report the result.
         // Inside the Unity editor, Application.Quit does nothing.
         Application.Quit(failed == 0 ? 0 : 1);

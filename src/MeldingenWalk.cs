@@ -176,9 +176,9 @@ public class MeldingenWalk : RoomWalker
         // LaatsteOpname before the farewell has played would find nothing.
         yield return WachtTot(() => Herhaling.LaatsteOpname != null, 20f);
         yield return WachtTot(() => !GameplayInput.CutscenePlaying, 40f);
-        AudioClip a = Herhaling.LaatsteOpname;
-        Meld("wie wegloopt hoort haar afscheid, als opname", a != null && a.name == scene.farewellClip,
-             a == null ? "geen opname" : a.name);
+        AudioClip afscheid = Herhaling.LaatsteOpname;
+        Meld("wie wegloopt hoort haar afscheid, als opname", afscheid != null && afscheid.name == scene.farewellClip,
+             afscheid == null ? "geen opname" : afscheid.name);
 
         // Het tweede gesprek, en het naamscherm.
         string oudeNaam = PlayerParty.Members[0].nickname;
@@ -188,10 +188,10 @@ public class MeldingenWalk : RoomWalker
         yield return WachtTot(() => AccessibleMenu.IsOpen, 60f);
         if (!AccessibleMenu.IsOpen) { Meld("de lijst gaat de tweede keer open", false); yield break; }
         // The options are copied while the list is open. Choose works from this copy.
-        System.Collections.Generic.List<string> dp = new System.Collections.Generic.List<string>(AccessibleMenu.OpenOptions);
+        System.Collections.Generic.List<string> opties = new System.Collections.Generic.List<string>(AccessibleMenu.OpenOptions);
 
         Herhaling.VergeetVoorTesting();
-        AccessibleMenu.Choose(dp[0]);
+        AccessibleMenu.Choose(opties[0]);
         AudioClip vraag = null;
         yield return WachtTot(() =>
         {
@@ -207,11 +207,11 @@ public class MeldingenWalk : RoomWalker
         NameEntry.TypeAndConfirm("Knopje");
         yield return WachtTot(() => Herhaling.LaatsteOpname != null, 20f);
         yield return WachtTot(() => !GameplayInput.CutscenePlaying && !NameEntry.IsOpen, 40f);
-        AudioClip b = Herhaling.LaatsteOpname;
+        AudioClip bevestiging = Herhaling.LaatsteOpname;
         Meld("de Whisp heet nu Knopje", PlayerParty.Members[0].nickname == "Knopje",
              PlayerParty.Members[0].nickname ?? "(geen)");
-        Meld("en zij bevestigt het, als opname", b != null && b.name == scene.doneClip,
-             b == null ? "geen opname" : b.name);
+        Meld("en zij bevestigt het, als opname", bevestiging != null && bevestiging.name == scene.doneClip,
+             bevestiging == null ? "geen opname" : bevestiging.name);
 
         PlayerParty.Members[0].nickname = oudeNaam;
     }

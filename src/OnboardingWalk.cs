@@ -147,11 +147,11 @@ public class OnboardingWalk : MonoBehaviour
         BattleScreen.PretendSkipRequestedForTesting = false;
         float begin = Time.realtimeSinceStartup;
         yield return BattleScreen.WaitOrSkipForTesting(4.0f);
-        float natOns = Time.realtimeSinceStartup - begin;
-        Detail("een regel van vier seconden duurt " + natOns.ToString("0.00") + " seconden");
+        float zonderDrukken = Time.realtimeSinceStartup - begin;
+        Detail("een regel van vier seconden duurt " + zonderDrukken.ToString("0.00") + " seconden");
         // 3.5 of 4.0 seconds leaves room for frame timing. The skipped line below must come in
         // under 0.5 s.
-        Meld("zonder drukken wacht een regel zijn tijd uit", natOns > 3.5f, natOns.ToString("0.00"));
+        Meld("zonder drukken wacht een regel zijn tijd uit", zonderDrukken > 3.5f, zonderDrukken.ToString("0.00"));
 
         BattleScreen.PretendSkipRequestedForTesting = true;
         begin = Time.realtimeSinceStartup;
@@ -192,15 +192,15 @@ public class OnboardingWalk : MonoBehaviour
         // FrameProef clears wacht in its first Update. The frame read just after that must equal
         // the one it recorded for the check below to pass.
         while (proef.wacht) { yield return null; }
-        int ha = Time.frameCount;
+        int hervatFrame = Time.frameCount;
         Destroy(proefObject);
 
         Detail("Update() gaf vrij in frame " + proef.updateFrame.ToString()
-            + ", de coroutine liep door in frame " + ha.ToString());
+            + ", de coroutine liep door in frame " + hervatFrame.ToString());
         Meld("een coroutine hervat in HETZELFDE frame als de Update() die hem vrijgaf -- "
            + "daarom moet de eerste frame niet meetellen",
-             ha == proef.updateFrame,
-             proef.updateFrame.ToString() + " -> " + ha.ToString());
+             hervatFrame == proef.updateFrame,
+             proef.updateFrame.ToString() + " -> " + hervatFrame.ToString());
 
         GameObject drukObject = new GameObject("DrukProef");
         FrameProef druk = drukObject.AddComponent<FrameProef>();

@@ -531,9 +531,9 @@ public class ScorchWalk : MonoBehaviour
             yield return new WaitForSeconds(0.4f);
             Meld("en erlangs komen schuift het doel door", GameFlags.IsSet(poort[1]));
         }
-        StoryObjectiveData bij3 = LevelLoader.Instance.GetCurrentStoryObjective();
-        Detail(bij3 == null ? "(geen verhaalpunt)" : bij3.label);
-        Meld("na de laatste doorgang wijst het spel naar de master", bij3 != null && bij3.targetName == "Tournament Master Orrick", bij3 == null ? "geen punt" : bij3.targetName);
+        StoryObjectiveData naLaatstePoort = LevelLoader.Instance.GetCurrentStoryObjective();
+        Detail(naLaatstePoort == null ? "(geen verhaalpunt)" : naLaatstePoort.label);
+        Meld("na de laatste doorgang wijst het spel naar de master", naLaatstePoort != null && naLaatstePoort.targetName == "Tournament Master Orrick", naLaatstePoort == null ? "geen punt" : naLaatstePoort.targetName);
         int naPoorten = PloegHp();
         Meld("en die hele route heeft geen enkel levenspunt gekost", naPoorten == vorigHp, vorigHp + " -> " + naPoorten);
         PlayerParty.HealAll();

@@ -189,12 +189,12 @@ public class ShopWalk : MonoBehaviour
             WalletReader.PocketLine());
 
         // The other branch, forced rather than waited for.
-        int dme = PlayerWallet.Credits;
-        PlayerWallet.Spend(dme);
+        int opZak = PlayerWallet.Credits;
+        PlayerWallet.Spend(opZak);
         Meld("en met een lege zak zegt hij dat in woorden",
             WalletReader.PocketLine() == Taal.Tekst("You are not carrying any credits."),
             WalletReader.PocketLine());
-        PlayerWallet.Earn(dme);
+        PlayerWallet.Earn(opZak);
 
         // An empty account is said in words too.
         Meld("een lege rekening ook",

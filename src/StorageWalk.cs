@@ -217,9 +217,9 @@ public class StorageWalk : MonoBehaviour
             "titel: " + AccessibleMenu.CurrentTitle);
 
         // A key item that is already in storage can still be taken out.
-        ItemData id = Sleutel("Heliwatch");
-        PlayerInventory.Add(id);
-        ItemStorage.Deposit(id);
+        ItemData sleutel = Sleutel("Heliwatch");
+        PlayerInventory.Add(sleutel);
+        ItemStorage.Deposit(sleutel);
         Meld("een sleutel die er al in lag, ligt erin", InDeKast("Heliwatch") == 1, "");
         yield return KiesEnWacht("Take out an item");
         Meld("en die is er wel uit te halen", Staat("Heliwatch"), "wat er staat: " + Regels());

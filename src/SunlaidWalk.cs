@@ -244,18 +244,18 @@ public class SunlaidWalk : MonoBehaviour
     private IEnumerator LoopNaar(string naam)
     {
         Transform t = Ding(naam);
-        Transform spelers = LevelLoader.Instance != null ? LevelLoader.Instance.player : null;
-        if (t == null || spelers == null) { Meld("er is iets om naartoe te lopen dat " + naam + " heet", false, Waar); yield break; }
+        Transform speler = LevelLoader.Instance != null ? LevelLoader.Instance.player : null;
+        if (t == null || speler == null) { Meld("er is iets om naartoe te lopen dat " + naam + " heet", false, Waar); yield break; }
         Zeg("-> naar " + naam + " lopen");
         // The CharacterController is disabled while the transform is moved, because an enabled
         // controller can override a directly set position.
-        CharacterController kuiltje = spelers.GetComponent<CharacterController>();
-        if (kuiltje != null) kuiltje.enabled = false;
+        CharacterController besturing = speler.GetComponent<CharacterController>();
+        if (besturing != null) besturing.enabled = false;
         // The player keeps their own height and lands 3 units past the prop along z. Example: a
         // prop at (10, 0, 5) puts the player at (10, y, 8).
-        spelers.position = new Vector3(t.position.x, spelers.position.y, t.position.z + 3f);
+        speler.position = new Vector3(t.position.x, speler.position.y, t.position.z + 3f);
         yield return new WaitForSeconds(1f);
-        if (kuiltje != null) kuiltje.enabled = true;
+        if (besturing != null) besturing.enabled = true;
     }
 
     private static void Genees()
@@ -435,14 +435,14 @@ public class SunlaidWalk : MonoBehaviour
             // ShutLinesSaid is recorded first, so the later check passes only if this walk-up made
             // the gate speak.
             int voor = slot.ShutLinesSaid;
-            Transform spelers = LevelLoader.Instance.player;
-            CharacterController kuiltje = spelers != null ? spelers.GetComponent<CharacterController>() : null;
+            Transform speler = LevelLoader.Instance.player;
+            CharacterController besturing = speler != null ? speler.GetComponent<CharacterController>() : null;
             // The same controller toggle as LoopNaar, but re-enabled in the same frame, 2 units
             // past the gate along z.
-            if (kuiltje != null) kuiltje.enabled = false;
-            if (spelers != null)
-                spelers.position = new Vector3(poort.position.x, spelers.position.y, poort.position.z + 2f);
-            if (kuiltje != null) kuiltje.enabled = true;
+            if (besturing != null) besturing.enabled = false;
+            if (speler != null)
+                speler.position = new Vector3(poort.position.x, speler.position.y, poort.position.z + 2f);
+            if (besturing != null) besturing.enabled = true;
             Zeg("-> tegen de poort aan lopen");
             slot.Interact();
             yield return Rustig(60f);

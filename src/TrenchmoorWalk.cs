@@ -317,7 +317,7 @@ public class TrenchmoorWalk : MonoBehaviour
                 "na " + wacht.ToString("0.0") + " s nog steeds stil");
 
             // Zolang er iemand praat, moet zijn mompelen wegvallen.
-            int lezerVoor = mompel.PulsesCutShort;
+            int afgebrokenVoor = mompel.PulsesCutShort;
             // This sets the speaking flag by hand, so no real dialogue is needed. It must be reset
             // below, because Rustig waits while IsSpeaking is true and would then use up its full
             // timeout every time.
@@ -326,7 +326,7 @@ public class TrenchmoorWalk : MonoBehaviour
             while (mompel.PulseInTheAir && tijd < 2f) { tijd += Time.deltaTime; yield return null; }
             DialogueGate.IsSpeaking = false;
             Meld("en hij valt weg zodra er iemand praat",
-                mompel.PulsesCutShort > lezerVoor,
+                mompel.PulsesCutShort > afgebrokenVoor,
                 "hij praatte na " + tijd.ToString("0.0") + " s nog door");
             Detail("weggevallen na " + tijd.ToString("0.00") + " s");
         }
@@ -409,11 +409,11 @@ public class TrenchmoorWalk : MonoBehaviour
             Aantal("Cross Gummy") + " in de tas");
 
         // Drie losse dingen, niet één stapel: een stapel zie je niet.
-        int drie = 0;
+        int weggehaald = 0;
         // Each successful removal counts one. Fewer than three successes means the reward was not
         // three separate items in the bag.
-        for (int i = 0; i < 3; i++) if (PlayerInventory.RemoveByName("Cross Gummy")) drie++;
-        Meld("en het zijn er echt drie, los van elkaar", drie == 3, drie + " weggehaald");
+        for (int i = 0; i < 3; i++) if (PlayerInventory.RemoveByName("Cross Gummy")) weggehaald++;
+        Meld("en het zijn er echt weggehaald, los van elkaar", weggehaald == 3, weggehaald + " weggehaald");
 
         // ---- en hij blijft thuis ---------------------------------
 

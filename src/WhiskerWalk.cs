@@ -664,21 +664,21 @@ public class WhiskerWalk : MonoBehaviour
             if (found == null)
                 continue;
 
-            Whisp owl = found.GetComponent<Whisp>();
+            Whisp wild = found.GetComponent<Whisp>();
 
-            if (owl == null)
+            if (wild == null)
                 continue;
 
             // Made only to read its stats. It is not added to the party.
-            WhispInstance whisp = WhispInstance.Create(owl.whispName, owl.wildLevel);
+            WhispInstance whisp = WhispInstance.Create(wild.whispName, wild.wildLevel);
 
             if (whisp == null)
             {
-                Say("!! " + owl.whispName + " is not a species that exists.");
+                Say("!! " + wild.whispName + " is not a species that exists.");
                 continue;
             }
 
-            Say(whisp.speciesName + ", level " + owl.wildLevel + ", " + TypeOf(whisp));
+            Say(whisp.speciesName + ", level " + wild.wildLevel + ", " + TypeOf(whisp));
             Detail(whisp.MaxHp + " health, knows " + Moves(whisp));
             Detail(whisp.Species.description);
         }

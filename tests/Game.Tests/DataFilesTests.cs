@@ -65,7 +65,7 @@ public class DataFilesTests
     {
         TestWorld.Fresh();
         var (species, moves) = NamesInTheCode();
-        // The scan must find the names the brief lists, or it is not scanning.
+        // The scan must find names the code is known to use, or it is not scanning.
         Assert.Contains("Cindermole", species);
         Assert.Contains("Nightmantle", species);
         Assert.Contains("Thoughtjab", moves);
