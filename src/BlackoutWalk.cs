@@ -473,7 +473,7 @@ public class BlackoutWalk : MonoBehaviour
         // Same species, forty levels higher, capped at 100. A level 8 Whisp meets a level 48, and
         // a level 70 one meets level 100.
         WhispInstance tegenstander =
-            WhispInstance.Create(sterkste.speciesName, Mathf.Min(100, sterkste.level + 40));
+            WhispInstance.Create(sterkste.speciesName, Mathf.Min(ExperienceTable.MaxLevel, sterkste.level + 40));
         if (tegenstander == null)
         {
             Say("!! geen tegenstander te maken.");

@@ -44,7 +44,7 @@ public static class CatchMechanic
         if (target == null) return 0f;
 
         // The master Vessel cannot be broken free of, whatever the Whisp. Checked ahead of anything else.
-        if (vesselStrength >= 100f) return 1f;
+        if (vesselStrength >= ItemNames.CertainCatch) return 1f;
 
         // Clamp01 stops a currentHp above MaxHp, or below zero, from pushing the fraction outside
         // 0..1.

@@ -79,7 +79,7 @@ public class ChampionshipMatch : MonoBehaviour
     {
         // Rounds 1 to 4 map to crowds 0 to 3, and any round below 1 clamps to crowd 0. Round 5 and
         // up gives -1.
-        return ronde >= 5 ? -1 : Mathf.Clamp(ronde, 1, 5) - 1;
+        return ronde >= Championship.Rounds ? -1 : Mathf.Clamp(ronde, 1, Championship.Rounds) - 1;
     }
 
     /// <summary>
@@ -91,7 +91,7 @@ public class ChampionshipMatch : MonoBehaviour
         // Example: round 3 restarts crowd 0 at send-out and round 5 plays crowd 4 (CrowdCount -
         // 1). Rounds 1, 2 and 4 keep their entry crowd.
         if (ronde == 3) return 0;
-        return ronde >= 5 ? CrowdCount - 1 : -1;
+        return ronde >= Championship.Rounds ? CrowdCount - 1 : -1;
     }
 
     public static void Begin()
@@ -217,7 +217,7 @@ public class ChampionshipMatch : MonoBehaviour
         bool gewonnen = false;
         BattleScreen.NextOpponent = new BattleScreen.OpponentProfile
         {
-            musicTrack = ronde >= 5 ? "championship_final" : "tournament_battle",
+            musicTrack = ronde >= Championship.Rounds ? "championship_final" : "tournament_battle",
             healingVials = 0, fightsSmart = true
         };
         BattleScreen.NextIsSanctioned = true;
@@ -280,7 +280,7 @@ public class ChampionshipMatch : MonoBehaviour
     {
         // Round 1 pays 2000 and round 5 pays 6000. Rounds outside 1..5 are clamped, so round 0
         // pays 2000.
-        return 1000 + Mathf.Clamp(ronde, 1, 5) * 1000;
+        return 1000 + Mathf.Clamp(ronde, 1, Championship.Rounds) * 1000;
     }
 
     /// <summary>

@@ -61,7 +61,7 @@ public class ControllerTest : MonoBehaviour
         }
 
         // Buttons speak straight away, even while a direction is still being said.
-        for (int i = 0; i <= 15; i++)
+        for (int i = 0; i <= Gamepad.HighestButton; i++)
         {
             // Joystick buttons 0 to 15 are checked. Only the first one pressed this frame is
             // spoken, and directions are skipped for that frame.

@@ -180,8 +180,8 @@ public static class Gamepad
     static float Deadzoned(float value)
     {
         // Rescales what is left after the dead zone: 0.25 gives 0, 0.625 gives 0.5, 1 gives 1.
-        if (Mathf.Abs(value) < 0.25f) return 0;
-        float t = (Mathf.Abs(value) - 0.25f) / 0.75f;
+        if (Mathf.Abs(value) < StickDeadZone) return 0;
+        float t = (Mathf.Abs(value) - StickDeadZone) / (1f - StickDeadZone);
         return Mathf.Sign(value) * Mathf.Clamp01(t);
     }
 

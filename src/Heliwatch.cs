@@ -73,10 +73,10 @@ public class Heliwatch : MonoBehaviour
     {
         if (flight == null) return;
         // Loaded on each flight. A missing clip is logged and the flight goes ahead silently.
-        var clip = Resources.Load<AudioClip>("Scene/heliwatch_flight");
+        var clip = Resources.Load<AudioClip>("Scene/" + FlightClip);
         if (clip == null)
         {
-            Debug.Log("Heliwatch: no flight sound (Resources/Scene/heliwatch_flight).");
+            Debug.Log("Heliwatch: no flight sound (Resources/Scene/" + FlightClip + ").");
             return;
         }
         flight.PlayOneShot(clip);
@@ -196,16 +196,16 @@ public class Heliwatch : MonoBehaviour
     /// </summary>
     private static readonly Destination[] Destinations = new Destination[]
     {
-        new Destination("testtown", "Pulse Town", "chose_starter", "default"),
-        new Destination("hedzar_village", "Hedzar Village", "visited_hedzar_hospital", "from_hospital"),
-        new Destination("polino_village", "Polino Village", "visited_polino_hospital", "from_hospital"),
-        new Destination("rupon_town", "Rupon Town", "visited_rupon_hospital", "from_hospital"),
-        new Destination("whisker_bay", "Whisker Bay", "visited_whisker_hospital", "from_hospital"),
+        new Destination("testtown", "Pulse Town", "chose_starter", PulseTownSpawn),
+        new Destination("hedzar_village", "Hedzar Village", "visited_hedzar_hospital", HospitalSpawn),
+        new Destination("polino_village", "Polino Village", "visited_polino_hospital", HospitalSpawn),
+        new Destination("rupon_town", "Rupon Town", "visited_rupon_hospital", HospitalSpawn),
+        new Destination("whisker_bay", "Whisker Bay", "visited_whisker_hospital", HospitalSpawn),
         new Destination("ponthy_bay", "Ponthy Bay", "visited_ponthy_hotel", "from_hotel"),
         new Destination("cairnfell", "Cairnfell", "visited_cairnfell_hotel", "from_hotel"),
-        new Destination("scorch_horizon", "Scorch Horizon", "visited_scorch_hospital", "from_hospital"),
-        new Destination("trenchmoor", "Trenchmoor", "visited_trenchmoor_hospital", "from_hospital"),
-        new Destination("serhexam", "Serhexam", "visited_serhexam_hospital", "from_hospital"),
+        new Destination("scorch_horizon", "Scorch Horizon", "visited_scorch_hospital", HospitalSpawn),
+        new Destination("trenchmoor", "Trenchmoor", "visited_trenchmoor_hospital", HospitalSpawn),
+        new Destination("serhexam", "Serhexam", "visited_serhexam_hospital", HospitalSpawn),
     };
 
     /// <summary>One place the Heliwatch will take the player.</summary>

@@ -32,6 +32,6 @@ public static class ItemNames
     {
         return itemName == LegendaryVessel ? CertainCatch :
                itemName == MightyVessel ? 2.2f :
-               itemName == ReinforcedVessel ? 1.8f : 1f;
+               itemName == ReinforcedVessel ? 1.8f : CatchMechanic.BasicVesselStrength;
     }
 }

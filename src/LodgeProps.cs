@@ -72,7 +72,7 @@ public static class LodgeProps
         {
             SapiSpeech.Speak(Taal.Tekst("You press the last charge against the frame and set the detonator."));
         }
-        Debug.Log("Harmony Lodge: charge set in " + room + " (" + set + " of 4).");
+        Debug.Log("Harmony Lodge: charge set in " + room + " (" + set + " of " + FramesToDestroy + ").");
     }
 
     public static void Case()

@@ -294,7 +294,7 @@ public class MainMenuController : MonoBehaviour
 
         // Slots are numbered 1 to 3. A new game lists all three, saved or not; Continue lists only
         // the saved ones. slots maps a menu index back to the slot number.
-        for (int slot = 1; slot <= 3; slot++)
+        for (int slot = 1; slot <= SaveSystem.SlotCount; slot++)
         {
             bool has = SaveSystem.HasSave(slot);
             if (forNewGame || has)
@@ -501,7 +501,7 @@ public class MainMenuController : MonoBehaviour
             {
                 // Unlike the player's answers, the rival's gender is stored right away.
                 // ConfirmEverything and the name narration read it back from RivalProgress.
-                RivalProgress.Gender = index == 1 ? "Girl" : "Boy";
+                RivalProgress.Gender = index == 1 ? RivalProgress.Girl : RivalProgress.Boy;
                 // The name question is asked in the chosen gender's form.
                 IntroNarration.Say(RivalProgress.IsGirl ? IntroNarration.RivalNameGirl : IntroNarration.RivalNameBoy,
                                    () => AskForRivalName(slot, chosenName, gender));

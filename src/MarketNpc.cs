@@ -818,7 +818,7 @@ public class MarketNpc : MonoBehaviour, IInteractScene
             int level;
             // Same as for the price: null counts as empty, and anything outside 1 to 100 inclusive
             // asks again.
-            if (!int.TryParse((typed ?? "").Trim(), out level) || level < 1 || level > 100)
+            if (!int.TryParse((typed ?? "").Trim(), out level) || level < 1 || level > ExperienceTable.MaxLevel)
             {
                 SapiSpeech.Speak(Taal.Tekst("A level has to be a number between 1 and 100."));
                 AskWantedLevel(whisp, wanted, finished);

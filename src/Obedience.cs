@@ -29,7 +29,7 @@ public static class Obedience
     /// What the player can command right now: the base, plus what each stamp adds, and level 100
     /// unlocked outright once every stamp is in hand.
     /// </summary>
-    public static int LevelCap => StampCount < StampsForFullCommand ? BaseCap + StampCount * PerStamp : 100;
+    public static int LevelCap => StampCount < StampsForFullCommand ? BaseCap + StampCount * PerStamp : ExperienceTable.MaxLevel;
 
     /// <summary>
     /// Whether a Whisp's level is within what the player can command.

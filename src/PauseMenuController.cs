@@ -133,7 +133,7 @@ public class PauseMenuController : MonoBehaviour
     {
         var slotLabels = new List<string>();
         // Slots are numbered 1 to 3. Menu index i is slot i + 1, and index 3 is Cancel.
-        for (int slot = 1; slot <= 3; slot++)
+        for (int slot = 1; slot <= SaveSystem.SlotCount; slot++)
         {
             slotLabels.Add(Taal.Tekst("Slot {0}: {1}", slot, SaveSystem.GetSummary(slot)));
         }
@@ -145,7 +145,7 @@ public class PauseMenuController : MonoBehaviour
             index =>
             {
                 // Cancel closes the picker without reopening the pause menu.
-                if (index >= 3) { return; }
+                if (index >= SaveSystem.SlotCount) { return; }
 
                 int slot = index + 1;
                 // Saving over the slot being played, or into an empty slot, needs no confirmation.

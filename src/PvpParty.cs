@@ -95,7 +95,7 @@ public static class PvpParty
         {
             if (x == null || string.IsNullOrEmpty(x.species)) continue;
             // Levels are clamped before Create: 0 becomes 1, and 250 becomes 100.
-            var w = WhispInstance.Create(x.species, Mathf.Clamp(x.level, 1, 100));
+            var w = WhispInstance.Create(x.species, Mathf.Clamp(x.level, 1, ExperienceTable.MaxLevel));
             if (w == null)
             {
                 // The species names no Whisp in the data file.

@@ -186,7 +186,7 @@ public class SaveReisWalk : MonoBehaviour
         waarom = "";
         if (w == null) { waarom = "leeg"; return false; }
         if (w.Species == null) { waarom = "de soort bestaat niet meer"; return false; }
-        if (w.level < 1 || w.level > 100) { waarom = "level " + w.level; return false; }
+        if (w.level < 1 || w.level > ExperienceTable.MaxLevel) { waarom = "level " + w.level; return false; }
         // The level must be exactly the one the table gives for the stored total experience. This
         // matches what CopySlot writes when it sets a level.
         int verwacht = ExperienceTable.LevelForTotalExperience(w.totalExperience);

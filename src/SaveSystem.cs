@@ -368,7 +368,7 @@ public static class SaveSystem
         if (partyLevel > 0 && data.party != null)
         {
             // Because partyLevel is already above 0 here, this only rejects values above 100.
-            if (partyLevel < 1 || partyLevel > 100)
+            if (partyLevel < 1 || partyLevel > ExperienceTable.MaxLevel)
             {
                 zeg("Level " + partyLevel + " bestaat niet; het gaat tot 100.");
                 return false;

@@ -91,7 +91,7 @@ public class WhispInstance
         {
             uniqueId = NewId(),
             speciesName = speciesName,
-            level = Mathf.Clamp(level, 1, 100),
+            level = Mathf.Clamp(level, 1, ExperienceTable.MaxLevel),
             natureName = Natures.Random().name,
             ivHp = UnityEngine.Random.Range(0, 32),
             ivAttack = UnityEngine.Random.Range(0, 32),
@@ -211,7 +211,7 @@ public class WhispInstance
     {
         if (nieuwLevel <= level) return;
         // The level is capped at 100. Experience is set to that level's total, not added to.
-        level = Mathf.Min(nieuwLevel, 100);
+        level = Mathf.Min(nieuwLevel, ExperienceTable.MaxLevel);
         totalExperience = ExperienceTable.TotalExperienceForLevel(level);
         GrantMovesForLevel();
         RestoreFully();
@@ -324,12 +324,12 @@ public class WhispInstance
     public int GainExperience(int amount)
     {
         // Nothing is added at level 100, so experience stops growing there.
-        if (amount <= 0 || level >= 100) return 0;
+        if (amount <= 0 || level >= ExperienceTable.MaxLevel) return 0;
 
         int oldLevel = level;
         totalExperience += amount;
 
-        int newLevel = Mathf.Min(ExperienceTable.LevelForTotalExperience(totalExperience), 100);
+        int newLevel = Mathf.Min(ExperienceTable.LevelForTotalExperience(totalExperience), ExperienceTable.MaxLevel);
         if (newLevel <= oldLevel) return 0;
 
         // MaxHp is read before the level changes. Only the growth is added: with MaxHp going from
