@@ -127,11 +127,10 @@ public static class BookOfWhispers
         keuzes.Add(Taal.Tekst("Only the ones that are still blank"));
         keuzes.Add(Taal.Tekst("Only one type, chosen from a list"));
         keuzes.Add(Taal.Tekst("Cancel"));
-        List<string> kolommen = keuzes;
 
         AccessibleMenu.Open(
             Taal.Tekst("Filter the book. {0}", FilterSaid(Shown().Count)),
-            kolommen,
+            keuzes,
             delegate (int keuze)
             {
                 switch (keuze)

@@ -20,8 +20,7 @@ public static class DialogueAdvance
         get
         {
             // A test value, when set, wins over the real check.
-            bool? test = PretendPlayerPresentForTesting;
-            return test ?? SomebodyIsThere;
+            return PretendPlayerPresentForTesting ?? SomebodyIsThere;
         }
     }
 

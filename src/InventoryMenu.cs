@@ -93,9 +93,8 @@ public static class InventoryMenu
         var delen = new List<string>();
         delen.Add(Taal.Tekst(item.name));
         delen.Add(Taal.Tekst(category));
-        string hoe = spokenEffect;
-        if (!string.IsNullOrEmpty(hoe))
-            delen.Add(char.ToUpper(hoe[0]) + hoe.Substring(1));
+        if (!string.IsNullOrEmpty(spokenEffect))
+            delen.Add(char.ToUpper(spokenEffect[0]) + spokenEffect.Substring(1));
         string what = string.Join(". ", delen) + ". " + Taal.Tekst(item.description);
         if (item != null && item.name == "Heliwatch")
         {

@@ -95,7 +95,7 @@ public class MeldingenWalk : RoomWalker
         Detail("opnames aan: " + SceneDialogue.OpnamesKlinken);
         Detail("taal: Engels");
 
-        // ==== 1b. The sound Thoughtjab makes ==================================
+        // ==== The sound Thoughtjab makes ======================================
 
         yield return HetGeluidVanThoughtjab();
 
@@ -106,7 +106,7 @@ public class MeldingenWalk : RoomWalker
         yield return DeNaamgeefster(Taal.Keuze.Engels, "Engels");
         yield return DeNaamgeefster(Taal.Keuze.Nederlands, "Nederlands");
 
-        // ==== 2. The trainers in the seventh hall ==============================
+        // ==== The trainers in the seventh hall =================================
 
         yield return DeTrainersInDeZevendeHal();
 

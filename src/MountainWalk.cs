@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// OPDRACHT (blind-accessibility-review): een blinde loopt van Ponthy Bay (de vierde hal ligt
-/// achter hem) door het berggebied tot voorbij Cairnfell, en dan een heel stuk verder -- en bij
-/// elk punt precies deze vragen beantwoorden, niet gissen:
+/// Een blinde loopt van Ponthy Bay (de vierde hal ligt achter hem) door het berggebied tot
+/// voorbij Cairnfell, en dan een heel stuk verder -- en moet bij elk punt precies deze vragen
+/// beantwoorden, niet gissen:
 ///   (a) heb ik genoeg om verder te gaan;
 ///   (b) hoe ver is het restant, en in welke richting.
 /// </summary>
@@ -672,7 +672,7 @@ public class MountainWalk : RoomWalker
         yield return null;
         Say("banen die ruisen terwijl er niets speelt: " + RuisendeBanen() + " van " + Object.FindObjectsOfType<DriftLane>().Length);
         // Forces the "something is playing" state for two frames, as a battle would, to check that
-        // the lanes fall silent. It must be set back at 620: Oversteken counts every
+        // the lanes fall silent. It must be set back two frames later: Oversteken counts every
         // CutscenePlaying spell as an ice ride.
         GameplayInput.CutscenePlaying = true;
         yield return null;

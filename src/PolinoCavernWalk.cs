@@ -19,7 +19,7 @@ public class PolinoCavernWalk : MonoBehaviour, IInteractScene
     public AudioClip[] footstepClips;
     public Vector3 cavernGate; // roughly between the two guards
 
-    const float ApproachSteps = 5f;
+    const int ApproachSteps = 5;
     const float StopDistance = 2.5f;
     const int WalkSteps = 12;
     const float StartDelay = 1.5f;
@@ -61,7 +61,7 @@ public class PolinoCavernWalk : MonoBehaviour, IInteractScene
         GameplayInput.CutscenePlaying = true;
         Debug.Log("Polino cavern walk started.");
 
-        yield return ScriptedWalk.ToPerson(transform, player, (int)ApproachSteps, StopDistance, footstepClips);
+        yield return ScriptedWalk.ToPerson(transform, player, ApproachSteps, StopDistance, footstepClips);
 
         yield return SceneDialogue.Play(
             "rival_polino_caverns",

@@ -549,13 +549,12 @@ public static class UpdateCheck
         {
             try
             {
-                const string query = "query";
                 const string valueName = "InstallLocation";
-                string arguments = $"{query} \"{hive}\\{UninstallKey}\" /v {valueName}";
+                string arguments = $"query \"{hive}\\{UninstallKey}\" /v {valueName}";
 
                 string output = RunAndRead("reg.exe", arguments);
                 if (string.IsNullOrEmpty(output)) continue;
-                string location = ParseRegValue(output, "InstallLocation");
+                string location = ParseRegValue(output, valueName);
                 if (!string.IsNullOrEmpty(location)) return location;
             }
             catch (Exception) { }

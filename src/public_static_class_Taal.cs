@@ -323,13 +323,12 @@ public static class TaalKeuze
         List<string> opties = new List<string>();
         opties.Add(Taal.NaamVan(Taal.Keuze.Engels));
         opties.Add(Taal.NaamVan(Taal.Keuze.Nederlands));
-        List<string> namen = opties;
 
         // Answer index 1 picks Nederlands and any other index picks English. Cancelling also picks
         // English, so the question always ends with a language.
         AccessibleMenu.Open(
             Vraag,
-            namen,
+            opties,
             (int index) => Gekozen(index == 1 ? Taal.Keuze.Nederlands : Taal.Keuze.Engels, klaar),
             () => Gekozen(Taal.Keuze.Engels, klaar),
             1,
